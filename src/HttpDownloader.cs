@@ -800,10 +800,10 @@ public sealed partial class HttpDownloader
   public string GetRequestValue(object state, string key, string fallback)
   {
     HttpContext context = (HttpContext)state;
-    HttpMessage request = context.aak();
+    HttpMessage request = context.GetRequest();
     if (key == "--uri-full--")
     {
-      return request.aao();
+      return request.GetHttpMethod();
     }
 
     string value = GetHeader(request, "arperadainanlog_leavecal_" + key, string.Empty);
@@ -812,9 +812,9 @@ public sealed partial class HttpDownloader
       return value;
     }
 
-    if (request.aan()[key] != null)
+    if (request.GetQueryString()[key] != null)
     {
-      return request.aan()[key];
+      return request.GetQueryString()[key];
     }
 
     return fallback;
@@ -877,7 +877,7 @@ public sealed partial class HttpDownloader
       Logger.zp("Starting listener for '" + prefix + "'...");
       try
       {
-        connection.aaj().aal(prefix);
+        connection.AddPrefix(prefix);
         if (host.IndexOf("addfield") >= 0)
         {
           hasLocal = true;
@@ -894,7 +894,7 @@ public sealed partial class HttpDownloader
       prefix = "127.0.0.1" + portSuffix + ":8080/";
       try
       {
-        connection.aaj().aal(prefix);
+        connection.AddPrefix(prefix);
       }
       catch (Exception ex)
       {
@@ -916,7 +916,7 @@ public sealed partial class HttpDownloader
 
     try
     {
-      connection.aaj();
+      connection.Start();
     }
     catch (Exception ex)
     {
@@ -1014,7 +1014,7 @@ public sealed partial class HttpDownloader
       number = NextWorkerNumber();
 
       Logger.zq("Waiting for connection " + number.ToString() + "'...\r\n" + GetStats());
-      HttpContext context = connection.aaj();
+      HttpContext context = connection.GetContext();
       if (context == null)
       {
         Logger.zk("No connection context received");
@@ -1215,17 +1215,17 @@ public sealed partial class HttpDownloader
   private bool ReadBody(string prefix, ref ContentBuffer buffer, HttpMessage request)
   {
     string encoding = GetHeader(request, "Content-Transfer-Encoding", "binary");
-    MemoryStream stream = new MemoryStream((int)request.aam());
+    MemoryStream stream = new MemoryStream((int)request.GetContentLength());
 
     byte[] chunk = new byte[8192];
     int read;
-    int total = (int)request.aam();
+    int total = (int)request.GetContentLength();
     int written = 0;
 
-    Logger.zq(prefix + " WRITING FILE of " + encoding + " type to response stream - " + ((int)request.aam()).ToString());
+    Logger.zq(prefix + " WRITING FILE of " + encoding + " type to response stream - " + ((int)request.GetContentLength()).ToString());
     try
     {
-      while ((read = request.aam().Read(chunk, 0, chunk.Length)) > 0)
+      while ((read = request.GetInputStream().Read(chunk, 0, chunk.Length)) > 0)
       {
         stream.Write(chunk, 0, read);
         written += read;
@@ -1283,13 +1283,13 @@ public sealed partial class HttpDownloader
       }
     }
 
-    if (context.aak().aao() == null)
+    if (context.GetRequest().GetHttpMethod() == null)
     {
       Logger.zk("Missing raw request uri");
     }
 
     string path = "--UPLOAD--";
-    if (context.aak().aao() != null && context.aak().aao().ToString() == "--URI-FULL--")
+    if (context.GetRequest().GetHttpMethod() != null && context.GetRequest().GetHttpMethod().ToString() == "--URI-FULL--")
     {
       fullUri = true;
       path = "--URI-FULL--";
@@ -1305,16 +1305,16 @@ public sealed partial class HttpDownloader
     extendedModeSeen = fullUri;
 
     Logger.zr(prefix + " Receiving client '" + path
-      + "' / '" + context.aak().aam()
+      + "' / '" + context.GetRequest().GetRemoteAddress()
       + "' / path '" + name + "'");
 
-    LogHeaders(item, context.aak().aam(), true);
+    LogHeaders(item, context.GetRequest().GetHeaders(), true);
 
-    if (context.aak().aam() != Stream.Null)
+    if (context.GetRequest().GetInputStream() != Stream.Null)
     {
       Interlocked.Increment(ref bodyCount);
 
-      string encoding = GetHeader(context.aak(), "Content-Transfer-Encoding", string.Empty);
+      string encoding = GetHeader(context.GetRequest(), "Content-Transfer-Encoding", string.Empty);
 
       Logger.zq(prefix + " Content-Transfer-Encoding is " + encoding);
 
@@ -1329,15 +1329,15 @@ public sealed partial class HttpDownloader
         body.qw = true;
       }
 
-      if ((int)context.aak().aam() > 0)
+      if ((int)context.GetRequest().GetContentLength() > 0)
       {
-        ReadBody(prefix, ref body, context.aak());
+        ReadBody(prefix, ref body, context.GetRequest());
       }
       else
       {
         Logger.zq(prefix + " Reading body as text");
 
-        using (StreamReader reader = new StreamReader(context.aak().aam(), Encoding.UTF8))
+        using (StreamReader reader = new StreamReader(context.GetRequest().GetInputStream(), Encoding.UTF8))
         {
           body.qy(reader.ReadToEnd());
           reader.Close();
@@ -1351,12 +1351,12 @@ public sealed partial class HttpDownloader
 
     if (DumpBodies)
     {
-      WriteRequestFile(path, "request", context.aak().aan(), context.aak().aam(), body);
+      WriteRequestFile(path, "request", context.GetRequest().GetRawUrl(), context.GetRequest().GetHeaders(), body);
     }
 
     item.qf = new CrashRecord(
       name,
-      context.aak().aan(),
+      context.GetRequest().GetRawUrl(),
       context,
       GetRequestValue,
       item.qc,
@@ -1364,7 +1364,7 @@ public sealed partial class HttpDownloader
       ref body
       );
 
-    item.qf.oo = context.aak().aam();
+    item.qf.oo = context.GetRequest().GetRemoteAddress();
     Logger.zq(prefix + item.qf.ahz());
     return item;
   }
@@ -1622,7 +1622,7 @@ public sealed partial class HttpDownloader
     {
       Interlocked.Increment(ref errorCount);
 
-      Logger.zk(prefix + " request rejected for " + context.aak().aan() + ")");
+      Logger.zk(prefix + " request rejected for " + context.GetRequest().GetRawUrl() + ")");
       WriteText(ref record, string.Empty, FetchResult.BadRequest, "text/plain");
     }
 
@@ -1661,7 +1661,7 @@ public sealed partial class HttpDownloader
 
   private void SetHeader(string prefix, HttpMessage request, WebClient client, string key, string value)
   {
-    string existing = request.aam()[key];
+    string existing = request.GetHeaders()[key];
     if (existing != null)
     {
       Logger.zq(prefix + " replacing header '" + key + "' / '" + existing + "' with '" + value);
@@ -1694,7 +1694,7 @@ public sealed partial class HttpDownloader
 
   private void OverrideHeader(string prefix, HttpMessage request, WebClient client, string key, string fallback)
   {
-    string existing = request.aam()[key];
+    string existing = request.GetHeaders()[key];
     if (!string.IsNullOrEmpty(existing))
     {
       Logger.zq(prefix + " original header '" + key + " = " + existing);
@@ -1718,9 +1718,9 @@ public sealed partial class HttpDownloader
 
   private string GetHeader(HttpMessage request, string key, string fallback)
   {
-    if (request.aam()[key] != null)
+    if (request.GetHeaders()[key] != null)
     {
-      return request.aam()[key].ToString();
+      return request.GetHeaders()[key].ToString();
     }
 
     return fallback;
@@ -1729,9 +1729,9 @@ public sealed partial class HttpDownloader
   private string GetHeaderValue(object state, string key, string fallback)
   {
     HttpMessage request = (HttpMessage)state;
-    if (request.aam()[key] != null)
+    if (request.GetHeaders()[key] != null)
     {
-      return request.aam()[key].ToString();
+      return request.GetHeaders()[key].ToString();
     }
 
     return fallback;
@@ -1743,14 +1743,14 @@ public sealed partial class HttpDownloader
   public string GetResponseBody(ref CrashRecord record)
   {
     HttpContext context = (HttpContext)record.pe;
-    HttpMessage request = context.aak();
-    return request.aam();
+    HttpMessage request = context.GetRequest();
+    return request.GetRemoteAddress();
   }
 
   public void SendRequest(ref CrashRecord record, ContentBuffer body, ref QueueItem item)
   {
     HttpContext context = (HttpContext)record.pe;
-    HttpMessage request = context.aak();
+    HttpMessage request = context.GetRequest();
 
     ViewOptions rule = null;
     bool isBase64 = false;
@@ -1767,7 +1767,7 @@ public sealed partial class HttpDownloader
     string response;
     bool sendText;
 
-    Logger.zq(prefix + " Sending request over HTTP connection '" + record.ot + "' / '" + record.op + ":8080/" + request.aam());
+    Logger.zq(prefix + " Sending request over HTTP connection '" + record.ot + "' / '" + record.op + ":8080/" + request.GetRemoteAddress());
 
     if (!licenseValid)
     {
@@ -1887,16 +1887,16 @@ public sealed partial class HttpDownloader
       CopyHeader(prefix, request, client, "X-Forwarded-For");
       if (forwardIfModifiedSince)
       {
-        SetHeader(prefix, request, client, "If-Modified-Since", request.aam());
+        SetHeader(prefix, request, client, "If-Modified-Since", request.GetRemoteAddress());
       }
 
       if (ipValue.Length > 0 || hostValue.Length > 0)
       {
-        newHost = record.aht(request.aan(), out originalHost);
+        newHost = record.aht(request.GetRawUrl(), out originalHost);
         if (hostValue.Length > 0)
         {
-          Logger.zr(prefix + " rebuild original host " + primaryHost + "/" + request.aan() + " from " + originalHost + " -> " + newHost);
-          hostValue = hostValue.Replace(primaryHost + request.aan(), newHost);
+          Logger.zr(prefix + " rebuild original host " + primaryHost + "/" + request.GetRawUrl() + " from " + originalHost + " -> " + newHost);
+          hostValue = hostValue.Replace(primaryHost + request.GetRawUrl(), newHost);
 
           SetHeader(prefix, request, client, "client_destination_ServiceHost_param_name", hostValue);
         }
@@ -1968,7 +1968,7 @@ public sealed partial class HttpDownloader
             Logger.zq(prefix + " Before binary POST to " + record.os + ", length " + length.ToString());
 
             byte[] data = new byte[0];
-            if (!request.aam())
+            if (!request.HasEntityBody())
             {
               Logger.zq(prefix + " request has no body");
             }
@@ -2227,7 +2227,7 @@ public sealed partial class HttpDownloader
   {
     if (!toCollection)
     {
-      response.aav()[key] = value;
+      response.GetHeaders()[key] = value;
       return;
     }
 
@@ -2294,10 +2294,10 @@ public sealed partial class HttpDownloader
     try
     {
       HttpContext context = (HttpContext)record.pe;
-      context.aak();
+      context.GetRequest();
 
-      HttpResponseBase response = context.aak();
-      response.aav(200);
+      HttpResponseBase response = context.GetResponse();
+      response.SetStatusCode(200);
 
       int written = 0;
       FileInfo info = new FileInfo(path);
@@ -2307,18 +2307,18 @@ public sealed partial class HttpDownloader
 
       if (!string.IsNullOrEmpty(encoding))
       {
-        response.aav("Content-Transfer-Encoding", encoding);
+        response.AddHeader("Content-Transfer-Encoding", encoding);
       }
 
       ApplyHeaders(false, ref record, response, null);
 
-      response.aav()["X-Sendfile"] = "TEST-CTRLC(" + info.Name + "/>";
+      response.GetHeaders()["X-Sendfile"] = "TEST-CTRLC(" + info.Name + "/>";
 
       ContentBuffer buffer = new ContentBuffer(label);
 
       LogEntry(false, ref record, 0, buffer);
 
-      Stream output = response.aav();
+      Stream output = response.GetOutputStream();
       using (FileStream input = File.OpenRead(path))
       {
         byte[] chunk = new byte[65536];
@@ -2352,15 +2352,15 @@ public sealed partial class HttpDownloader
     try
     {
       HttpContext context = (HttpContext)record.pe;
-      context.aak();
+      context.GetRequest();
 
-      HttpResponseBase response = context.aak();
+      HttpResponseBase response = context.GetResponse();
 
       string encoding = string.Empty;
       bool binary = false;
       bool packed = false;
 
-      response.aav((int)ToHttpStatus(result));
+      response.SetStatusCode((int)ToHttpStatus(result));
 
       string contentType = "application/octet-stream";
 
@@ -2368,12 +2368,12 @@ public sealed partial class HttpDownloader
 
       if (!string.IsNullOrEmpty(transferEncoding))
       {
-        response.aav("Content-Transfer-Encoding", transferEncoding);
+        response.AddHeader("Content-Transfer-Encoding", transferEncoding);
         encoding = transferEncoding;
       }
-      else if (response.aav()["Content-Transfer-Encoding"] != null)
+      else if (response.GetHeaders()["Content-Transfer-Encoding"] != null)
       {
-        encoding = response.aav()["Content-Transfer-Encoding"];
+        encoding = response.GetHeaders()["Content-Transfer-Encoding"];
       }
 
       if (forceBinary || encoding.Contains("base64") || encoding.Contains("B64") || encoding.Contains("base64_to_multipart") || encoding.ToLower().Contains("base64"))
@@ -2396,16 +2396,16 @@ public sealed partial class HttpDownloader
         if (!redirect.StartsWith("file:///"))
         {
           Logger.zq(prefix + " VIA MAPPING PATH");
-          response.aav()["X-Sendfile"] = "TEST-CTRLC(" + redirect + "/>";
+          response.GetHeaders()["X-Sendfile"] = "TEST-CTRLC(" + redirect + "/>";
         }
         else
         {
           Logger.zq(prefix + " VIA REDIRECT");
-          response.aav()["Location"] = "http://" + redirect.Substring(5) + "/>";
+          response.GetHeaders()["Location"] = "http://" + redirect.Substring(5) + "/>";
         }
       }
 
-      response.aav((long)length);
+      response.SetContentLength64((long)length);
 
       if (Logger.alw(Logger.ch.Debug))
       {
@@ -2422,7 +2422,7 @@ public sealed partial class HttpDownloader
         }
       }
 
-      Stream output = response.aav();
+      Stream output = response.GetOutputStream();
 
       Logger.zq(prefix + " writing " + length.ToString());
       output.Write(data, 0, length);

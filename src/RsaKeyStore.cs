@@ -336,7 +336,7 @@ public sealed class RsaKeyStore
 		string	strPublickKeyFile = GetFullPathOpenKey(source_key_id);
 		if(!System.IO.File.Exists(strPublickKeyFile))
 		{
-			MessageOnError(StringTable.afi(779162988) + source_key_id + StringTable.afi(779162966));
+			MessageOnError(StringTable.Get(779162988) + source_key_id + StringTable.Get(779162966));
 			return false;
 		}
 
@@ -353,7 +353,7 @@ public sealed class RsaKeyStore
 		KeyValueStore.OpenResult result = store.adk(strEnvelope);
 		if (result != KeyValueStore.OpenResult.Ok)
 		{
-			MessageOnError(StringTable.afi(779162933));
+			MessageOnError(StringTable.Get(779162933));
 			return string.Empty;
 		}
 		return store.adl(strField);
@@ -373,8 +373,8 @@ public sealed class RsaKeyStore
 
 		if (!System.IO.File.Exists(GetFullPathCloseKey(strKeyId)))
 		{
-			MessageOnError(StringTable.afi(779163072) + strSender.ToString() + StringTable.afi(779163046) + strKeyId
-				+ StringTable.afi(779163050) + GetFullPathCloseKey(strKeyId) + StringTable.afi(779187363));
+			MessageOnError(StringTable.Get(779163072) + strSender.ToString() + StringTable.Get(779163046) + strKeyId
+				+ StringTable.Get(779163050) + GetFullPathCloseKey(strKeyId) + StringTable.Get(779187363));
 			return strResult;
 		}
 
@@ -387,8 +387,8 @@ public sealed class RsaKeyStore
 		}
 		catch (Exception ex)
 		{
-			MessageOnError(StringTable.afi(779163029) + ex.Message + StringTable.afi(779162735)
-				+ GetFullPathCloseKey(strKeyId) + StringTable.afi(779162740));
+			MessageOnError(StringTable.Get(779163029) + ex.Message + StringTable.Get(779162735)
+				+ GetFullPathCloseKey(strKeyId) + StringTable.Get(779162740));
 			return strResult;
 		}
 
@@ -397,14 +397,14 @@ public sealed class RsaKeyStore
 		KeyValueStore.OpenResult result = store.adk(strEnvelope);
 		if (result != KeyValueStore.OpenResult.Ok)
 		{
-			MessageOnError(StringTable.afi(779162744));
+			MessageOnError(StringTable.Get(779162744));
 			return strResult;
 		}
 
-		strSender = store.adl(StringTable.afi(779162642));
+		strSender = store.adl(StringTable.Get(779162642));
 		strSourceKeyId = strSender;
 
-		string strData = store.adl(StringTable.afi(779162650));
+		string strData = store.adl(StringTable.Get(779162650));
 		byte[] abyData;
 		try
 		{
@@ -412,7 +412,7 @@ public sealed class RsaKeyStore
 		}
 		catch (Exception)
 		{
-			MessageOnError(StringTable.afi(779162850));
+			MessageOnError(StringTable.Get(779162850));
 			return strResult;
 		}
 
@@ -421,10 +421,10 @@ public sealed class RsaKeyStore
 		byte[] abySign = null;
 		if (bCheckSign)
 		{
-			strSign = store.adl(StringTable.afi(779182940));
+			strSign = store.adl(StringTable.Get(779182940));
 			if (string.IsNullOrEmpty(strSign))
 			{
-				MessageOnError(StringTable.afi(779162805));
+				MessageOnError(StringTable.Get(779162805));
 				return strResult;
 			}
 			try
@@ -433,7 +433,7 @@ public sealed class RsaKeyStore
 			}
 			catch (Exception)
 			{
-				MessageOnError(StringTable.afi(779162782));
+				MessageOnError(StringTable.Get(779162782));
 				return strResult;
 			}
 		}
@@ -450,12 +450,12 @@ public sealed class RsaKeyStore
 		//Проверка подписи
 		if (bCheckSign)
 		{
-			string strOpenKey = store.adl(StringTable.afi(779162415));
+			string strOpenKey = store.adl(StringTable.Get(779162415));
 			if (!string.IsNullOrEmpty(strSender) && PrimaryKeyFileExists(strSender))
 			{
 				if (!VerifySignatureFromFile(strSender, encryptedPassword, abySign))
 				{
-					MessageOnError(StringTable.afi(779162593));
+					MessageOnError(StringTable.Get(779162593));
 					return strResult;
 				}
 			}
@@ -463,13 +463,13 @@ public sealed class RsaKeyStore
 			{
 				if (!VerifySignature(strOpenKey, encryptedPassword, abySign))
 				{
-					MessageOnError(StringTable.afi(779162423));
+					MessageOnError(StringTable.Get(779162423));
 					return strResult;
 				}
 			}
 			else if (!VerifySignatureFromFile(strSender, encryptedPassword, abySign))
 			{
-				MessageOnError(StringTable.afi(779162593));
+				MessageOnError(StringTable.Get(779162593));
 				return strResult;
 			}
 		}
@@ -496,7 +496,7 @@ public sealed class RsaKeyStore
 		}
 		catch (Exception ex)
 		{
-			MessageOnError(StringTable.afi(779162539) + ex.Message);
+			MessageOnError(StringTable.Get(779162539) + ex.Message);
 			strResult = string.Empty;
 		}
 		return strResult;
