@@ -45,15 +45,12 @@ public static class TestHost
     {
         get
         {
-            lock (Folder)
+            if (service == null)
             {
-                if (service == null)
-                {
-                    StartTarget();
-                    service = StartService("rule_type_showme_source", "true", "skip_header_and_set_client_form_url", TargetUrl);
-                }
-                return service;
+                StartTarget();
+                service = StartService("rule_type_showme_source", "true", "skip_header_and_set_client_form_url", TargetUrl);
             }
+            return service;
         }
     }
 
