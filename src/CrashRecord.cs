@@ -83,8 +83,8 @@ public sealed class CrashRecord
         os = ahr("--first_header_x_frontend_proxy_url--", string.Empty);
         ot = ahr("--uri-full--", string.Empty);
         ou = ot;
-        int.TryParse(ahr("class_overwrite_nb2_db___history", "0"), out ov);
-        bool.TryParse(ahr("mirror_request_number", "false"), out ox);
+        ValueParser.TryParseInt(ahr("class_overwrite_nb2_db___history", "0"), out ov);
+        ValueParser.TryParseBool(ahr("mirror_request_number", "false"), out ox);
         pb = ahr("--optional_header_x_standart_ich_context_header--", string.Empty);
         pc = ahr("--optional_header_x_standart_ich_user_header--", string.Empty);
         pd = ahr("--optional_header_x_standart_authorization_header--", string.Empty);
