@@ -6,7 +6,7 @@ using Xunit;
 
 /// <summary>
 /// ArgumentParser. Its option registry is process-wide, so each test uses options of its own, and
-/// only the TryParse test registers a required option.
+/// the required option is registered in a domain of its own.
 /// </summary>
 public class ArgumentParserTests
 {
@@ -123,8 +123,30 @@ public class ArgumentParserTests
         Assert.True(ArgumentParser.TryParse(new[] { Value + "\u4E04", "two" }, out set));
         Assert.Equal("two", set.GetTextOr("parse_mode", string.Empty));
 
+        AppDomain domain = AppDomain.CreateDomain("required", null, AppDomain.CurrentDomain.SetupInformation);
+        domain.DoCallBack(ParseWithARequiredOption);
+        Assert.Equal("refused given", domain.GetData("parsed"));
+        AppDomain.Unload(domain);
+    }
+
+    /// <summary>
+    /// Registers a required option in a domain of its own, so that the other tests' TryParse calls
+    /// do not need it.
+    /// </summary>
+    private static void ParseWithARequiredOption()
+    {
+        ArgumentSet set;
         ArgumentParser.RegisterOption(new OptionDefinition("parse_needed", "\u4E05", true, null, string.Empty, "d"));
-        Assert.Throws<ArgumentException>(() => ArgumentParser.TryParse(new string[0], out set));
-        Assert.True(ArgumentParser.TryParse(new[] { Value + "parse_needed", "given" }, out set));
+        string parsed = "accepted";
+        try
+        {
+            ArgumentParser.TryParse(new string[0], out set);
+        }
+        catch (ArgumentException)
+        {
+            parsed = "refused";
+        }
+        ArgumentParser.TryParse(new[] { Value + "parse_needed", "given" }, out set);
+        AppDomain.CurrentDomain.SetData("parsed", parsed + " " + set.GetValueOr("parse_needed", null));
     }
 }

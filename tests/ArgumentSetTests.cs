@@ -4,8 +4,7 @@ using System.IO;
 using Xunit;
 
 /// <summary>
-/// ArgumentSet: merging its sources and reading values. No configuration file can be read while
-/// the StringTable stand-in hides the section and attribute names (see README).
+/// ArgumentSet: merging its sources and reading values (configuration files: ConfigFileTests).
 /// </summary>
 public class ArgumentSetTests
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Xunit;
@@ -124,5 +125,25 @@ public class RsaKeyStoreTests
         Assert.Equal(string.Empty, store.OpenEnvelope("receiver", damaged, out sender, false));
         Assert.Equal(5, errors.Count);
         Assert.NotEqual("sealed text", store.OpenEnvelope("receiver", otherDeployment, out sender, false));
+    }
+
+    [Fact]
+    public void SealMessageSealsForAnInternalKeyAndNothingForAnUnknownReceiver()
+    {
+        store.GenerateKeyPair("k3");
+        RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+        rsa.FromXmlString(PrivateKey("k3"));
+        string modulus = Convert.ToBase64String(rsa.ExportParameters(false).Modulus);
+        byte[] sealedData;
+
+        store.SealMessage("k3", "QCNpbnRlcm5hbA==<TW9kdWx1cw==>" + modulus + "</TW9kdWx1cw==>", "secret words", false, true, out sealedData);
+
+        byte[] keys = rsa.Decrypt(sealedData.Take(128).ToArray(), false);
+        AesCipher cipher = new AesCipher();
+        cipher.to(keys.Take(16).ToArray(), keys.Skip(16).ToArray());
+        byte[] text;
+        cipher.to(77621u, sealedData.Skip(128).ToArray(), out text);
+        Assert.Equal("secret words", Encoding.Unicode.GetString(text));
+        Assert.Equal(string.Empty, store.SealMessage("k3", "nobody", "secret words", false, false, out sealedData));
     }
 }

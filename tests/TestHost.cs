@@ -66,13 +66,35 @@ public static class TestHost
         return set;
     }
 
+    /// <summary>
+    /// Starts the service with its settings in a configuration file named by the parent key on
+    /// the command line, read by ArgumentParser.TryParse as Main reads it.
+    /// </summary>
     public static HttpDownloader StartService(params string[] settings)
     {
-        ConfigHolder.SetCurrent(Arguments(settings));
+        string path = WriteConfig("service" + Guid.NewGuid().ToString("N") + ".xml", string.Empty, settings);
+        ArgumentSet set;
+        ArgumentParser.TryParse(new[] { StringTable.Get(779182020) + StringTable.Get(779164158), path }, out set);
+        ConfigHolder.SetCurrent(set);
         HttpService host = new HttpService();
         BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
         typeof(HttpService).GetMethod("OnStart", flags).Invoke(host, new object[] { new string[0] });
         return (HttpDownloader)typeof(HttpService).GetField("downloader", flags).GetValue(host);
+    }
+
+    /// <summary>
+    /// Writes a configuration file as ArgumentSet reads it: the section element with the given
+    /// attributes, holding one item element per key and value pair.
+    /// </summary>
+    public static string WriteConfig(string name, string sectionAttributes, params string[] items)
+    {
+        string item = StringTable.Get(779164673);
+        StringBuilder text = new StringBuilder("<" + StringTable.Get(779171788) + item + " " + sectionAttributes + "><" + item + ">");
+        for (int i = 0; i < items.Length; i += 2)
+        {
+            text.Append("<add " + StringTable.Get(779164770) + "=\"" + items[i] + "\" " + StringTable.Get(779164703) + "=\"" + items[i + 1] + "\" />");
+        }
+        return WriteFile(name, text.Append("</" + item + "></" + StringTable.Get(779171788) + item + ">").ToString());
     }
 
     public static string WriteFile(string name, string text)
@@ -82,36 +104,52 @@ public static class TestHost
         return path;
     }
 
+    /// <summary>
+    /// Sends a plain HTTP/1.0 request over a socket, so that no thread-pool thread is needed, and
+    /// reads the answer until the service closes the connection. No answer gives status 0.
+    /// </summary>
     public static Answer Send(string method, string url, string body = null)
     {
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-        request.Method = method;
-        request.Proxy = null;
-        request.KeepAlive = false;
-        request.Timeout = 20000;
-        if (body != null)
-        {
-            byte[] data = Encoding.UTF8.GetBytes(body);
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(data, 0, data.Length);
-            }
-        }
-        HttpWebResponse response;
+        Uri uri = new Uri(url);
+        byte[] data = Encoding.UTF8.GetBytes(body ?? string.Empty);
+        string length = body == null ? string.Empty : "Content-Length: " + data.Length + "\r\n";
+        Answer answer = new Answer { Headers = new WebHeaderCollection(), Bytes = new byte[0] };
         try
         {
-            response = (HttpWebResponse)request.GetResponse();
+            using (TcpClient client = new TcpClient(uri.Host, uri.Port))
+            using (MemoryStream copy = new MemoryStream())
+            {
+                client.ReceiveTimeout = 20000;
+                NetworkStream stream = client.GetStream();
+                byte[] head = Encoding.ASCII.GetBytes(method + " " + uri.PathAndQuery + " HTTP/1.0\r\nHost: " + uri.Authority + "\r\n" + length + "\r\n");
+                stream.Write(head, 0, head.Length);
+                stream.Write(data, 0, data.Length);
+                stream.CopyTo(copy);
+                byte[] all = copy.ToArray();
+                string text = Encoding.ASCII.GetString(all);
+                int end = text.IndexOf("\r\n\r\n");
+                if (end < 0)
+                {
+                    return answer;
+                }
+                string[] lines = text.Substring(0, end).Split(new[] { "\r\n" }, StringSplitOptions.None);
+                for (int i = 1; i < lines.Length; i++)
+                {
+                    int colon = lines[i].IndexOf(':');
+                    answer.Headers.Add(lines[i].Substring(0, colon), lines[i].Substring(colon + 1).Trim());
+                }
+                answer.Bytes = new byte[all.Length - end - 4];
+                Array.Copy(all, end + 4, answer.Bytes, 0, answer.Bytes.Length);
+                answer.Status = int.Parse(lines[0].Split(' ')[1]);
+            }
         }
-        catch (WebException ex)
+        catch (IOException)
         {
-            response = (HttpWebResponse)ex.Response;
         }
-        using (response)
-        using (MemoryStream copy = new MemoryStream())
+        catch (SocketException)
         {
-            response.GetResponseStream().CopyTo(copy);
-            return new Answer { Status = (int)response.StatusCode, Headers = response.Headers, Bytes = copy.ToArray() };
         }
+        return answer;
     }
 
     private static int FreePort()
