@@ -1142,6 +1142,10 @@ public sealed partial class HttpDownloader
           queue = Queues[entry.Key];
         }
       }
+      if (queue != null && !queue.TryDequeueInto(ref item))
+      {
+        queue = null;
+      }
       QueueLock.ReleaseMutex();
 
       if (queue == null)
@@ -1153,7 +1157,7 @@ public sealed partial class HttpDownloader
     {
       Logger.zi("Mutex Wait Timed Out - Cannot get the worker objects lock");
     }
-    if (queue != null && queue.TryDequeueInto(ref item))
+    if (queue != null)
     {
       HandleRequest(item);
     }
