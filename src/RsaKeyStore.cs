@@ -133,8 +133,8 @@ public sealed class RsaKeyStore
 	/// <returns> true - сохранены, false - нет</returns>
 	public bool KeyFilesExist(string strKey)
 	{
-		if (System.IO.File.Exists(GetFullPathCloseKey(strKey)))
-			return true;
+		if (!System.IO.File.Exists(GetFullPathCloseKey(strKey)))
+			return false;
 		if (System.IO.File.Exists(GetFullPathOpenKey(strKey)))
 			return true;
 		return false;
@@ -415,6 +415,11 @@ public sealed class RsaKeyStore
 			MessageOnError(StringTable.Get(779162850));
 			return strResult;
 		}
+		if (abyData.Length < 128)
+		{
+			MessageOnError(StringTable.Get(779162850));
+			return strResult;
+		}
 
 		//Подпись
 		string strSign = string.Empty;
@@ -451,6 +456,7 @@ public sealed class RsaKeyStore
 		if (bCheckSign)
 		{
 			string strOpenKey = store.adl(StringTable.Get(779162415));
+			// Отправителя подтверждает только его файл ключа; ключ из конверта может лишь отклонить подпись
 			if (!string.IsNullOrEmpty(strSender) && PrimaryKeyFileExists(strSender))
 			{
 				if (!VerifySignatureFromFile(strSender, encryptedPassword, abySign))
@@ -459,13 +465,10 @@ public sealed class RsaKeyStore
 					return strResult;
 				}
 			}
-			else if (!string.IsNullOrEmpty(strOpenKey))
+			else if (!string.IsNullOrEmpty(strOpenKey) && !VerifySignature(strOpenKey, encryptedPassword, abySign))
 			{
-				if (!VerifySignature(strOpenKey, encryptedPassword, abySign))
-				{
-					MessageOnError(StringTable.Get(779162423));
-					return strResult;
-				}
+				MessageOnError(StringTable.Get(779162423));
+				return strResult;
 			}
 			else if (!VerifySignatureFromFile(strSender, encryptedPassword, abySign))
 			{

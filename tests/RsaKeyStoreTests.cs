@@ -123,7 +123,8 @@ public class RsaKeyStoreTests
         Assert.Equal(string.Empty, store.ParseEnvelopeField(string.Empty, StringTable.Get(779162642)));
         Assert.Equal(string.Empty, store.OpenEnvelope("receiver", StringTable.Get(779162650) + "not base64!", out sender, false));
         Assert.Equal(string.Empty, store.OpenEnvelope("receiver", damaged, out sender, false));
-        Assert.Equal(5, errors.Count);
+        Assert.Equal(string.Empty, store.OpenEnvelope("receiver", StringTable.Get(779162650) + Convert.ToBase64String(new byte[10]), out sender, false));
+        Assert.Equal(6, errors.Count);
         Assert.NotEqual("sealed text", store.OpenEnvelope("receiver", otherDeployment, out sender, false));
     }
 
