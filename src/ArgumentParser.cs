@@ -392,8 +392,11 @@ public sealed class ArgumentParser
             else if (current.StartsWith(StringTable.Get(779164761)))
             {
                 // This adds the flag value to the key named by the previous argument after its
-                // first four characters, lowercased.
-                AppendEntry(values, previous, previous.Substring(4).ToLower(), StringTable.Get(779175223));
+                // first four characters, lowercased; with no such argument before it, nothing.
+                if (previous.Length >= 4)
+                {
+                    AppendEntry(values, previous, previous.Substring(4).ToLower(), StringTable.Get(779175223));
+                }
                 previous = string.Empty;
             }
             else if (current.StartsWith(StringTable.Get(779164718)))

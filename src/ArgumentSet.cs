@@ -503,10 +503,10 @@ public sealed class ArgumentSet
             string arg = args_merged[delim];
             if (arg != null)
             {
-                val = ExpandPlaceholders(arg);
+                val = arg;
             }
         }
-        // The default also passes through expansion.
+        // The value, or else the default, passes through expansion once.
         val = ExpandPlaceholders(val);
         // A value with this prefix is replaced by the contents of the file named after its first
         // two characters. Read errors propagate.
@@ -660,6 +660,9 @@ public sealed class ArgumentSet
 
     private void MergeSources()
     {
+        // Parents are read anew on each merge.
+        this.conf_list.Clear();
+        this.conf_list_def.Clear();
         // Includes are resolved first, so the flag and parent keys come from the included file.
         this.args_merged = this.ResolveIncludes(this.args_cli, ref this.args_def);
         if (this.args_merged != null)
@@ -737,7 +740,7 @@ public sealed class ArgumentSet
             string path = string.Empty;
             // There are at most three hops. Each hop replaces the collection and def with the
             // included file instead of merging it.
-            while (!string.IsNullOrEmpty(nvc[StringTable.Get(779164125)]) && level > 0)
+            while (nvc != null && !string.IsNullOrEmpty(nvc[StringTable.Get(779164125)]) && level > 0)
             {
                 level--;
                 path = nvc[StringTable.Get(779164125)];
@@ -798,9 +801,13 @@ public sealed class ArgumentSet
                 {
                     targetSect = null;
                 }
-                Validate(ref nvc);
-                conf_list.Add(nvc);
-                this.conf_list_def.Add(def);
+                // A parent whose include was skipped or missing is discarded.
+                if (nvc != null)
+                {
+                    Validate(ref nvc);
+                    conf_list.Add(nvc);
+                    this.conf_list_def.Add(def);
+                }
             }
             else
             {
@@ -892,7 +899,8 @@ public sealed class ArgumentSet
         return (nvc);
     }
 
-    private static NameValueCollection parseXMLDoc(XmlDocument xmldoc, XmlMapping sect)
+    /// <param name="chain">The documents read before this one in its parent chain, one per line.</param>
+    private static NameValueCollection parseXMLDoc(XmlDocument xmldoc, XmlMapping sect, string chain = "")
     {
         NameValueCollection ret = new NameValueCollection();
         try
@@ -917,7 +925,12 @@ public sealed class ArgumentSet
                     // If loading the parent fails, the message is printed and this file is read
                     // without its parent.
                     parent_xmldoc.Load(parent_filename);
-                    parent_nvc = parseXMLDoc(parent_xmldoc, sect);
+                    // A parent already in the chain is not read again, which ends a cycle.
+                    chain += xmldoc.BaseURI + "\n";
+                    if (chain.IndexOf(parent_xmldoc.BaseURI + "\n") < 0)
+                    {
+                        parent_nvc = parseXMLDoc(parent_xmldoc, sect, chain);
+                    }
                     if (parent_nvc != null)
                     {
                         // Parent values go in first. A key repeated below keeps both values,

@@ -69,6 +69,7 @@ public class ArgumentParserTests
         Assert.Equal("a" + StringTable.Get(779180751) + "b", values["list"]);
         Assert.Equal("case", values["Kept"]);
         Assert.Equal(4, values.Count);
+        Assert.Equal(FlagValue, ArgumentParser.ToCollection(new[] { StringTable.Get(779164761) + "x", Flag + "Switch", StringTable.Get(779164761) + "y" })["Switch"]);
     }
 
     [Fact]

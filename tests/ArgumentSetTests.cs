@@ -31,6 +31,7 @@ public class ArgumentSetTests
 
         Assert.Equal("none", set.GetTextOr("k", "none"));
         Assert.False(set.SetText("k", "v"));
+        Assert.Empty(TestHost.Arguments("k", "v", StringTable.Get(779164125), Path.Combine(TestHost.Folder, "missing-include.xml")).GetValues());
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
 using Xunit;
 
@@ -38,6 +39,8 @@ public class ConfigFileTests
         Assert.Equal("f", set.GetValueOr("only", null));
         Assert.Equal("fast", set.GetValueOr("mode", null));
         Assert.Equal(path, set.GetRawValue("only"));
+        set.LoadCollection(new NameValueCollection());
+        Assert.Null(set.GetValueOr("only", null));
     }
 
     [Fact]
@@ -47,6 +50,7 @@ public class ConfigFileTests
         string parent = TestHost.WriteConfig("attribute-parent.xml", string.Empty, "k", "parent", "p", "1");
         string child = TestHost.WriteConfig("attribute-child.xml", parentAttribute + "=\"" + parent + "\"", "k", "child");
         string orphan = TestHost.WriteConfig("attribute-orphan.xml", parentAttribute + "=\"" + parent + ".missing\"", "k", "orphan");
+        string self = TestHost.WriteConfig("attribute-self.xml", parentAttribute + "=\"" + Path.Combine(TestHost.Folder, "attribute-self.xml") + "\"", "k", "self");
 
         ArgumentSet set = Parse(ParentKey, child);
 
@@ -54,6 +58,7 @@ public class ConfigFileTests
         Assert.Equal("1", set.GetValueOr("p", null));
         Assert.Null(set.GetValueOr(parentAttribute, null));
         Assert.Equal("orphan", Parse(ParentKey, orphan).GetValueOr("k", null));
+        Assert.Equal("self", Parse(ParentKey, self).GetValueOr("k", null));
     }
 
     [Fact]
@@ -105,12 +110,14 @@ public class ConfigFileTests
     {
         string name = StringTable.Get(779185341) + "skipped.xml";
         TestHost.WriteConfig(name, string.Empty, "s", "read");
+        string including = TestHost.WriteConfig("skipped-include.xml", string.Empty, "p", "1", IncludeKey, name);
         string previous = Environment.CurrentDirectory;
         Environment.CurrentDirectory = TestHost.Folder;
         try
         {
             Assert.Null(Parse(ParentKey, name).GetValueOr("s", null));
             Assert.Equal("read", Parse(ParentKey, "./" + name).GetValueOr("s", null));
+            Assert.Equal(new[] { "k" }, Parse(ParentKey, including, "k", "line").GetValues().AllKeys);
         }
         finally
         {
