@@ -727,7 +727,7 @@ public sealed partial class HttpDownloader
 
     if (File.Exists(EnvironmentInfo.NormalizeSlashes(path)))
     {
-      if (".xml:.txt".Contains(Path.GetExtension(path)))
+      if (Array.IndexOf(".xml:.txt".Split(':'), Path.GetExtension(path)) >= 0)
       {
         content = File.ReadAllText(EnvironmentInfo.NormalizeSlashes(path));
         if (content.Contains("--cline-time--"))
@@ -1200,11 +1200,11 @@ public sealed partial class HttpDownloader
     {
       if (!body.qv)
       {
-        text = "<TEST-XXL-BODY-LENGTH(" + body.aif().ToString();
+        text += "<TEST-XXL-BODY-LENGTH(" + body.aif().ToString();
       }
       else
       {
-        text = body.qy();
+        text += body.qy();
       }
     }
 
@@ -1329,7 +1329,7 @@ public sealed partial class HttpDownloader
       {
         Logger.zq(prefix + " Decode Base64 As Value");
 
-        rule.IsEnabled = true;
+        rule = new ViewOptions(true, rule.IsLocked, rule.IsVisible, rule.Label, rule.IsArchived);
         body.qw = true;
       }
 
@@ -1392,11 +1392,11 @@ public sealed partial class HttpDownloader
 
     if (starting)
     {
-      activeRequests++;
+      Interlocked.Increment(ref activeRequests);
     }
     else
     {
-      activeRequests--;
+      Interlocked.Decrement(ref activeRequests);
     }
 
     string line = "Thread# " + record.ow.ToString() + "] "
@@ -1913,7 +1913,7 @@ public sealed partial class HttpDownloader
         prefix += " > Sending 'Multipart POST' Request.";
         if (encoding.IndexOf("text") >= 0)
         {
-          rule.IsEnabled = true;
+          rule = new ViewOptions(true, rule.IsLocked, rule.IsVisible, rule.Label, rule.IsArchived);
           sendBinary = true;
         }
 
@@ -2112,7 +2112,7 @@ public sealed partial class HttpDownloader
 
   public FetchResult FetchFrom(ref CrashRecord record, string address, ref string formData, ref string response)
   {
-    return FetchUrl(ref record, formUrl, record.ox, ref formData, ref response);
+    return FetchUrl(ref record, address, record.ox, ref formData, ref response);
   }
 
   public FetchResult FetchUrl(ref CrashRecord record, string address, bool mirror, ref string formData, ref string response)
@@ -2139,7 +2139,7 @@ public sealed partial class HttpDownloader
     Stream stream;
     StreamReader reader;
 
-    int number = requestNumber++;
+    int number = Interlocked.Increment(ref requestNumber) - 1;
     current.ov = number;
     response = string.Empty;
     record.ox = mirror;
@@ -2405,7 +2405,7 @@ public sealed partial class HttpDownloader
         else
         {
           Logger.zq(prefix + " VIA REDIRECT");
-          response.GetHeaders()["Location"] = "http://" + redirect.Substring(5) + "/>";
+          response.GetHeaders()["Location"] = "http://" + redirect.Substring(8);
         }
       }
 

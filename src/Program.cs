@@ -46,11 +46,11 @@ public sealed class HttpService : ServiceBase
         if (initiate)
         {
             // FetchUrl's --get-- lets a failed request throw; on a worker thread that would end
-            // the service.
+            // the service. Here target is the request's own URL; an empty address is the form URL.
             FetchResult fetched;
             try
             {
-                fetched = downloader.FetchFrom(ref record, target, ref data, ref result);
+                fetched = downloader.FetchFrom(ref record, string.Empty, ref data, ref result);
             }
             catch (WebException)
             {

@@ -38,10 +38,16 @@ public sealed class ServiceHostInstaller : Installer
     {
         // Must use the same name that was registered at install time.
         this.serviceController = new ServiceController(ServiceSettings.ServiceName);
-        this.serviceController.Start();
-        // Throws a timeout exception if the service is not Running within one minute.
-        this.serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1.0));
-        this.serviceController.Close();
+        try
+        {
+            this.serviceController.Start();
+            // Throws a timeout exception if the service is not Running within one minute.
+            this.serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1.0));
+        }
+        finally
+        {
+            this.serviceController.Close();
+        }
     }
     private ServiceProcessInstaller processInstaller;
     private ServiceInstaller serviceInstaller;

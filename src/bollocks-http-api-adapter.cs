@@ -140,7 +140,7 @@ public sealed class BufferedResponseStream : Stream {
   }
 
   public override void Flush() {
-    throw new NotSupportedException();
+    buffer.Flush();
   }
 
   public override long Position {
@@ -193,7 +193,10 @@ public sealed class BufferedResponseStream : Stream {
   public override void Close() {
     // The callback must read or copy the buffer before it returns, because the buffer is closed
     // right after. It arrives positioned after the last written byte, so a reader has to rewind it
-    // first.
+    // first. A second Close finds the buffer gone and does nothing.
+    if (buffer == null) {
+      return;
+    }
     callback.Invoke(state, buffer);
     buffer.Close();
     state = null;

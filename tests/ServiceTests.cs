@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -68,7 +69,7 @@ public class ServiceTests
 
         Answer binary = TestHost.Send("GET", ForwardUrl(TestHost.TargetUrl + "song.mp3?x=1"));
         Answer text = TestHost.Send("GET", ForwardUrl(TestHost.TargetUrl + "note.txt"));
-        Answer posted = TestHost.Send("--URI-FULL--", ForwardUrl(TestHost.TargetUrl + "in"), "the body");
+        Answer posted = TestHost.Send("--URI-FULL--", ForwardUrl(TestHost.TargetUrl + "in"), "the body", "Content-Transfer-Encoding: text\r\n");
         Answer unreachable = TestHost.Send("GET", ForwardUrl(TestHost.ClosedUrl + "note.txt"));
 
         Assert.Equal(new byte[] { 0, 1, 2, 255 }, binary.Bytes);
@@ -90,10 +91,34 @@ public class ServiceTests
         Answer refused = TestHost.Send("--post--", Service + "?px_APPAUTHORITY=forbidden", "a=1");
         Answer refusedRead = TestHost.Send("--get--", Service + "?px_APPAUTHORITY=forbidden");
 
-        Assert.Matches(@"^form:\?px_APPAUTHORITY=h1&file_relpath=&class_overwrite_nb2_db___history=\d+&mirror_request_number=false&query=q%201$", read.Text);
+        Assert.Matches(@"^form:/post_www_form_url_encoded\?px_APPAUTHORITY=h1&file_relpath=&class_overwrite_nb2_db___history=\d+&mirror_request_number=false&query=q%201$", read.Text);
         Assert.Equal("echo:a=1&b=2", posted.Text);
         Assert.Equal(403, refused.Status);
         Assert.Equal(500, refusedRead.Status);
+
+        ContentBuffer body = new ContentBuffer();
+        CrashRecord record = new CrashRecord("form", "/", null, (state, key, fallback) => key == "--uri-full--" ? "--get--" : fallback, 1, false, ref body);
+        string formData = string.Empty;
+        string response = string.Empty;
+        service.FetchFrom(ref record, TestHost.TargetUrl + "elsewhere/", ref formData, ref response);
+        Assert.StartsWith("form:/elsewhere/post_www_form_url_encoded?", response);
+    }
+
+    [Fact]
+    public void BufferedResponseStreamHandsItsBodyOnOnceWhenAWriterClosesIt()
+    {
+        List<string> received = new List<string>();
+        using (BufferedResponseStream stream = new BufferedResponseStream("state", (state, buffer) =>
+        {
+            buffer.Position = 0;
+            received.Add(state + ":" + new StreamReader(buffer).ReadToEnd());
+        }))
+        using (StreamWriter writer = new StreamWriter(stream))
+        {
+            writer.Write("body");
+        }
+
+        Assert.Equal(new[] { "state:body" }, received);
     }
 
     [Fact]

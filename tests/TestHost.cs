@@ -108,7 +108,7 @@ public static class TestHost
     /// Sends a plain HTTP/1.0 request over a socket, so that no thread-pool thread is needed, and
     /// reads the answer until the service closes the connection. No answer gives status 0.
     /// </summary>
-    public static Answer Send(string method, string url, string body = null)
+    public static Answer Send(string method, string url, string body = null, string headers = "")
     {
         Uri uri = new Uri(url);
         byte[] data = Encoding.UTF8.GetBytes(body ?? string.Empty);
@@ -121,7 +121,7 @@ public static class TestHost
             {
                 client.ReceiveTimeout = 20000;
                 NetworkStream stream = client.GetStream();
-                byte[] head = Encoding.ASCII.GetBytes(method + " " + uri.PathAndQuery + " HTTP/1.0\r\nHost: " + uri.Authority + "\r\n" + length + "\r\n");
+                byte[] head = Encoding.ASCII.GetBytes(method + " " + uri.PathAndQuery + " HTTP/1.0\r\nHost: " + uri.Authority + "\r\n" + headers + length + "\r\n");
                 stream.Write(head, 0, head.Length);
                 stream.Write(data, 0, data.Length);
                 stream.CopyTo(copy);
@@ -163,7 +163,8 @@ public static class TestHost
 
     /// <summary>
     /// The target of forwarded requests and of the form URL: .mp3 answers bytes, a POST its body
-    /// back, the form path its query, any other path its path; host key "forbidden" answers 403.
+    /// back, the form path its path and query, any other path its path; host key "forbidden"
+    /// answers 403.
     /// </summary>
     private static void StartTarget()
     {
@@ -192,7 +193,7 @@ public static class TestHost
                 }
                 else if (request.Url.AbsolutePath.EndsWith("post_www_form_url_encoded"))
                 {
-                    data = Encoding.UTF8.GetBytes("form:" + request.Url.Query);
+                    data = Encoding.UTF8.GetBytes("form:" + request.Url.PathAndQuery);
                 }
                 if (request.QueryString["px_APPAUTHORITY"] == "forbidden")
                 {
