@@ -160,12 +160,12 @@ public sealed partial class HttpDownloader
     {
       if (!useProxy)
       {
-        Logger.zq("Proxy is turned off for rule type 'get'");
+        Logger.Debug("Proxy is turned off for rule type 'get'");
         WebRequest.DefaultWebProxy = null;
       }
       else if (!string.IsNullOrEmpty(proxyAddress))
       {
-        Logger.zl("Using program proxy '" + proxyAddress + "' for rule type 'get'");
+        Logger.Warning("Using program proxy '" + proxyAddress + "' for rule type 'get'");
         WebProxy proxy = new WebProxy(proxyAddress);
         proxy.UseDefaultCredentials = false;
         proxy.BypassProxyOnLocal = false;
@@ -173,7 +173,7 @@ public sealed partial class HttpDownloader
       }
       else
       {
-        Logger.zl("Using the system proxy settings");
+        Logger.Warning("Using the system proxy settings");
       }
 
       ServicePointManager.Expect100Continue = false;
@@ -699,8 +699,8 @@ public sealed partial class HttpDownloader
       + "</trial_license><process_id>" + Process.GetCurrentProcess().Id.ToString()
       + "</process_id><error_count>" + errorCount.ToString()
       + "</error_count><need_check_memory>" + Verbose.ToString().ToLower()
-      + "</need_check_memory><need_check_singleton>" + Logger.ze().ToString().ToLower()
-      + "</need_check_singleton><check_singleton_value>" + Logger.alt().ToString()
+      + "</need_check_memory><need_check_singleton>" + Logger.IsDebugEnabled().ToString().ToLower()
+      + "</need_check_singleton><check_singleton_value>" + Logger.GetLevel().ToString()
       + "</check_singleton_value><request_time>" + FormatTimestamp(StartTime, true, false)
       + "</request_time><now_time>" + FormatTimestamp(DateTime.Now, true, false)
       + "</now_time><value>" + Environment.MachineName + "</value>"
@@ -723,7 +723,7 @@ public sealed partial class HttpDownloader
   {
     string content = string.Empty;
 
-    Logger.zq("start set '" + path + "' in '" + root + "'");
+    Logger.Debug("start set '" + path + "' in '" + root + "'");
 
     if (File.Exists(EnvironmentInfo.NormalizeSlashes(path)))
     {
@@ -751,7 +751,7 @@ public sealed partial class HttpDownloader
 
     Interlocked.Increment(ref errorCount);
 
-    Logger.zk("Missing file To Serve - " + path + " file not found.");
+    Logger.Error("Missing file To Serve - " + path + " file not found.");
     WriteText(ref record, "<error>File not found. <hr>" + path + " is not on the server</error>", FetchResult.NotFound, "text/plain");
   }
 
@@ -874,7 +874,7 @@ public sealed partial class HttpDownloader
     foreach (string host in hostList)
     {
       prefix = host + portSuffix + ":8080/";
-      Logger.zp("Starting listener for '" + prefix + "'...");
+      Logger.Info("Starting listener for '" + prefix + "'...");
       try
       {
         connection.AddPrefix(prefix);
@@ -885,7 +885,7 @@ public sealed partial class HttpDownloader
       }
       catch (Exception ex)
       {
-        Logger.zk("Listener on '" + prefix + "' not started -> " + ex.Message);
+        Logger.Error("Listener on '" + prefix + "' not started -> " + ex.Message);
       }
     }
 
@@ -898,7 +898,7 @@ public sealed partial class HttpDownloader
       }
       catch (Exception ex)
       {
-        Logger.zk("Listener on '" + prefix + "' not started -> " + ex.Message);
+        Logger.Error("Listener on '" + prefix + "' not started -> " + ex.Message);
       }
     }
 
@@ -911,7 +911,7 @@ public sealed partial class HttpDownloader
 
     if (!licenseValid)
     {
-      Logger.zk("License check failed");
+      Logger.Error("License check failed");
     }
 
     try
@@ -920,14 +920,14 @@ public sealed partial class HttpDownloader
     }
     catch (Exception ex)
     {
-      Logger.zk("Program must stop now, no listener for port " + port + ":");
-      Logger.zk(ex.ToString());
+      Logger.Error("Program must stop now, no listener for port " + port + ":");
+      Logger.Error(ex.ToString());
       started = false;
     }
 
     if (started)
     {
-      Logger.zp("Program '" + name + "' started");
+      Logger.Info("Program '" + name + "' started");
       CrashRecord.ahq();
 
       ThreadPool.SetMaxThreads(workerThreads, ioThreads);
@@ -940,7 +940,7 @@ public sealed partial class HttpDownloader
 
   public void WriteMessage(string message, string source)
   {
-    Logger.zq("Writing message");
+    Logger.Debug("Writing message");
     CrashRecord.pw(message, source);
   }
 
@@ -969,7 +969,7 @@ public sealed partial class HttpDownloader
     bool acquired = LogLock.WaitOne(10000);
     if (!acquired)
     {
-      Logger.zi("Mutex Wait Timed Out - Cannot get the ICAP stats lock");
+      Logger.Error("Mutex Wait Timed Out - Cannot get the ICAP stats lock");
     }
     else
     {
@@ -992,7 +992,7 @@ public sealed partial class HttpDownloader
     }
     else
     {
-      Logger.zi("Mutex Wait Timed Out - Cannot get the ICAP stats lock");
+      Logger.Error("Mutex Wait Timed Out - Cannot get the ICAP stats lock");
     }
 
     return average;
@@ -1013,11 +1013,11 @@ public sealed partial class HttpDownloader
     {
       number = NextWorkerNumber();
 
-      Logger.zq("Waiting for connection " + number.ToString() + "'...\r\n" + GetStats());
+      Logger.Debug("Waiting for connection " + number.ToString() + "'...\r\n" + GetStats());
       HttpContext context = connection.GetContext();
       if (context == null)
       {
-        Logger.zk("No connection context received");
+        Logger.Error("No connection context received");
         continue;
       }
 
@@ -1026,7 +1026,7 @@ public sealed partial class HttpDownloader
       QueueItem prepared = PrepareRequest(item);
       if (prepared == null)
       {
-        Logger.zk("Request could not be prepared");
+        Logger.Error("Request could not be prepared");
         continue;
       }
 
@@ -1049,13 +1049,13 @@ public sealed partial class HttpDownloader
           Queues[key].Enqueue(item);
         }
 
-        Logger.zr("Thread# " + number.ToString() + " started");
+        Logger.Trace("Thread# " + number.ToString() + " started");
         ThreadPool.QueueUserWorkItem(ProcessNextQueued, item);
         QueueLock.ReleaseMutex();
       }
       else
       {
-        Logger.zk("Thread# " + number.ToString() + " - Mutex Wait Timed Out - Cannot get the worker objects lock");
+        Logger.Error("Thread# " + number.ToString() + " - Mutex Wait Timed Out - Cannot get the worker objects lock");
       }
     }
   }
@@ -1122,7 +1122,7 @@ public sealed partial class HttpDownloader
           first = false;
         }
 
-        Logger.zr(prefix + " " + kind + string.Format("'{0}'", key) + ": " + joined);
+        Logger.Trace(prefix + " " + kind + string.Format("'{0}'", key) + ": " + joined);
       }
     }
   }
@@ -1150,12 +1150,12 @@ public sealed partial class HttpDownloader
 
       if (queue == null)
       {
-        Logger.zl("Worker thread found no queued request");
+        Logger.Warning("Worker thread found no queued request");
       }
     }
     else
     {
-      Logger.zi("Mutex Wait Timed Out - Cannot get the worker objects lock");
+      Logger.Error("Mutex Wait Timed Out - Cannot get the worker objects lock");
     }
     if (queue != null)
     {
@@ -1226,7 +1226,7 @@ public sealed partial class HttpDownloader
     int total = (int)request.GetContentLength();
     int written = 0;
 
-    Logger.zq(prefix + " WRITING FILE of " + encoding + " type to response stream - " + ((int)request.GetContentLength()).ToString());
+    Logger.Debug(prefix + " WRITING FILE of " + encoding + " type to response stream - " + ((int)request.GetContentLength()).ToString());
     try
     {
       while ((read = request.GetInputStream().Read(chunk, 0, chunk.Length)) > 0)
@@ -1237,7 +1237,7 @@ public sealed partial class HttpDownloader
     }
     catch (Exception ex)
     {
-      Logger.zk(prefix + " Error writing file stream for a direct file " + ex.Message);
+      Logger.Error(prefix + " Error writing file stream for a direct file " + ex.Message);
     }
 
     if (encoding.Equals("text"))
@@ -1249,7 +1249,7 @@ public sealed partial class HttpDownloader
       buffer.qy(stream.ToArray());
     }
 
-    Logger.zq(prefix + " WRITE STREAM - " + written.ToString() + " Bytes written out of " + total.ToString() + " Bytes. " + buffer.GetHashCode().ToString("X8"));
+    Logger.Debug(prefix + " WRITE STREAM - " + written.ToString() + " Bytes written out of " + total.ToString() + " Bytes. " + buffer.GetHashCode().ToString("X8"));
 
     return written == total;
   }
@@ -1258,7 +1258,7 @@ public sealed partial class HttpDownloader
   {
     if (state == null)
     {
-      Logger.zk("Missing requestInfoObject.");
+      Logger.Error("Missing requestInfoObject.");
       return null;
     }
 
@@ -1266,7 +1266,7 @@ public sealed partial class HttpDownloader
 
     if (item.qb == null)
     {
-      Logger.zk("Missing TcpClient.");
+      Logger.Error("Missing TcpClient.");
       return null;
     }
 
@@ -1289,7 +1289,7 @@ public sealed partial class HttpDownloader
 
     if (context.GetRequest().GetHttpMethod() == null)
     {
-      Logger.zk("Missing raw request uri");
+      Logger.Error("Missing raw request uri");
     }
 
     string path = "--UPLOAD--";
@@ -1301,14 +1301,14 @@ public sealed partial class HttpDownloader
 
     if (fullUri && !extendedModeSeen)
     {
-      Logger.zq("EXTENDED MODE:");
-      Logger.zq("'uri_extended_max_chunk_body_size' wants a relative arg of '--uri-full--'");
-      Logger.zq(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
+      Logger.Debug("EXTENDED MODE:");
+      Logger.Debug("'uri_extended_max_chunk_body_size' wants a relative arg of '--uri-full--'");
+      Logger.Debug(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
     }
 
     extendedModeSeen = fullUri;
 
-    Logger.zr(prefix + " Receiving client '" + path
+    Logger.Trace(prefix + " Receiving client '" + path
       + "' / '" + context.GetRequest().GetRemoteAddress()
       + "' / path '" + name + "'");
 
@@ -1320,14 +1320,14 @@ public sealed partial class HttpDownloader
 
       string encoding = GetHeader(context.GetRequest(), "Content-Transfer-Encoding", string.Empty);
 
-      Logger.zq(prefix + " Content-Transfer-Encoding is " + encoding);
+      Logger.Debug(prefix + " Content-Transfer-Encoding is " + encoding);
 
       ViewOptions rule = FindRuleByPrefix(encoding);
       body.qw = false;
 
       if (encoding.ToLower().IndexOf("base64") > 0)
       {
-        Logger.zq(prefix + " Decode Base64 As Value");
+        Logger.Debug(prefix + " Decode Base64 As Value");
 
         rule = new ViewOptions(true, rule.IsLocked, rule.IsVisible, rule.Label, rule.IsArchived);
         body.qw = true;
@@ -1339,7 +1339,7 @@ public sealed partial class HttpDownloader
       }
       else
       {
-        Logger.zq(prefix + " Reading body as text");
+        Logger.Debug(prefix + " Reading body as text");
 
         using (StreamReader reader = new StreamReader(context.GetRequest().GetInputStream(), Encoding.UTF8))
         {
@@ -1348,7 +1348,7 @@ public sealed partial class HttpDownloader
         }
       }
 
-      Logger.zq(prefix + " Body length " + body.aif().ToString());
+      Logger.Debug(prefix + " Body length " + body.aif().ToString());
 
       item.qg(body);
     }
@@ -1369,14 +1369,14 @@ public sealed partial class HttpDownloader
       );
 
     item.qf.oo = context.GetRequest().GetRemoteAddress();
-    Logger.zq(prefix + item.qf.ahz());
+    Logger.Debug(prefix + item.qf.ahz());
     return item;
   }
 
   protected void LogEntry(bool starting, ref CrashRecord record, int status, ContentBuffer body)
   {
     int length = 0;
-    if (!Logger.alw(Logger.ch.Debug))
+    if (!Logger.IsEnabled(Logger.Level.Debug))
     {
       return;
     }
@@ -1492,11 +1492,11 @@ public sealed partial class HttpDownloader
 
     if (text.Length > 0)
     {
-      Logger.zt(line + text.Substring(0, shown).Replace("\r\n", " ").Replace('\n', ' ') + "/p");
+      Logger.Debug(line + text.Substring(0, shown).Replace("\r\n", " ").Replace('\n', ' ') + "/p");
       return;
     }
 
-    Logger.zt(line);
+    Logger.Debug(line);
   }
 
   private bool HasTag(string text, string tagName)
@@ -1554,7 +1554,7 @@ public sealed partial class HttpDownloader
       continuation = "CONTINUATION = (NO) ";
     }
 
-    Logger.zr(prefix + " API '"
+    Logger.Trace(prefix + " API '"
       + record.ot + " / "
       + record.op + ":" + record.ov
       + " / " + record.oq
@@ -1597,10 +1597,10 @@ public sealed partial class HttpDownloader
 
       if (record.ahv())
       {
-        Logger.zq(prefix + " upload - " + continuation + " url '" + url + "' target '" + target + "'");
+        Logger.Debug(prefix + " upload - " + continuation + " url '" + url + "' target '" + target + "'");
         if (url.EndsWith("bad_response") || target.Length == 0)
         {
-          Logger.zq(prefix + " initiating session, url '" + url + "' force url '" + forceUrl);
+          Logger.Debug(prefix + " initiating session, url '" + url + "' force url '" + forceUrl);
           responseAction(true, ref record, item.qg(), url, forceUrl, ref result);
         }
         else if (record.py())
@@ -1610,7 +1610,7 @@ public sealed partial class HttpDownloader
       }
       else
       {
-        Logger.zq(prefix + " direct - " + continuation + " url '" + url + "' target '" + target + "'");
+        Logger.Debug(prefix + " direct - " + continuation + " url '" + url + "' target '" + target + "'");
 
         if (retryOnFailure)
         {
@@ -1618,7 +1618,7 @@ public sealed partial class HttpDownloader
         }
         else
         {
-          Logger.zl(prefix + " forwarding is disabled");
+          Logger.Warning(prefix + " forwarding is disabled");
         }
       }
     }
@@ -1626,7 +1626,7 @@ public sealed partial class HttpDownloader
     {
       Interlocked.Increment(ref errorCount);
 
-      Logger.zk(prefix + " request rejected for " + context.GetRequest().GetRawUrl() + ")");
+      Logger.Error(prefix + " request rejected for " + context.GetRequest().GetRawUrl() + ")");
       WriteText(ref record, string.Empty, FetchResult.BadRequest, "text/plain");
     }
 
@@ -1653,7 +1653,7 @@ public sealed partial class HttpDownloader
       + average.ToString()
       + " ms";
 
-    Logger.zp(summary);
+    Logger.Info(summary);
   }
 
   private string GetStats()
@@ -1668,12 +1668,12 @@ public sealed partial class HttpDownloader
     string existing = request.GetHeaders()[key];
     if (existing != null)
     {
-      Logger.zq(prefix + " replacing header '" + key + "' / '" + existing + "' with '" + value);
+      Logger.Debug(prefix + " replacing header '" + key + "' / '" + existing + "' with '" + value);
       client.Headers[key] = value;
       return;
     }
 
-    Logger.zq(prefix + " adding header '" + key + " = " + value);
+    Logger.Debug(prefix + " adding header '" + key + " = " + value);
     client.Headers.Add(key, value);
   }
 
@@ -1681,7 +1681,7 @@ public sealed partial class HttpDownloader
   {
     if (client.Headers[key] != null)
     {
-      Logger.zq("removing header " + key);
+      Logger.Debug("removing header " + key);
       client.Headers.Remove(key);
     }
   }
@@ -1691,7 +1691,7 @@ public sealed partial class HttpDownloader
     string value = GetHeader(request, key, string.Empty);
     if (!string.IsNullOrEmpty(value))
     {
-      Logger.zq(prefix + " copying header '" + key + " = " + value);
+      Logger.Debug(prefix + " copying header '" + key + " = " + value);
       OverrideHeader(prefix, request, client, key, value);
     }
   }
@@ -1701,21 +1701,21 @@ public sealed partial class HttpDownloader
     string existing = request.GetHeaders()[key];
     if (!string.IsNullOrEmpty(existing))
     {
-      Logger.zq(prefix + " original header '" + key + " = " + existing);
+      Logger.Debug(prefix + " original header '" + key + " = " + existing);
       client.Headers[key] = existing;
       return;
     }
 
     if (fallback != null)
     {
-      Logger.zq(prefix + " default header '" + key + " = " + fallback);
+      Logger.Debug(prefix + " default header '" + key + " = " + fallback);
       client.Headers[key] = fallback;
       return;
     }
 
     if (client.Headers[key] != null)
     {
-      Logger.zq(prefix + ", removing '" + key);
+      Logger.Debug(prefix + ", removing '" + key);
       client.Headers.Remove(key);
     }
   }
@@ -1771,11 +1771,11 @@ public sealed partial class HttpDownloader
     string response;
     bool sendText;
 
-    Logger.zq(prefix + " Sending request over HTTP connection '" + record.ot + "' / '" + record.op + ":8080/" + request.GetRemoteAddress());
+    Logger.Debug(prefix + " Sending request over HTTP connection '" + record.ot + "' / '" + record.op + ":8080/" + request.GetRemoteAddress());
 
     if (!licenseValid)
     {
-      Logger.zq(prefix + " license is not valid.");
+      Logger.Debug(prefix + " license is not valid.");
     }
 
     using (WebClient client = new WebClient())
@@ -1798,7 +1798,7 @@ public sealed partial class HttpDownloader
         client.Proxy = null;
       }
 
-      Logger.zq(prefix + " method '" + record.ou + "' with '" + record.oq + "' to '" + record.os + "'");
+      Logger.Debug(prefix + " method '" + record.ou + "' with '" + record.oq + "' to '" + record.os + "'");
 
       response = string.Empty;
 
@@ -1827,7 +1827,7 @@ public sealed partial class HttpDownloader
         rule = FindRuleBySuffix(fileUrl);
       }
 
-      Logger.zq(prefix + " file '" + fileUrl
+      Logger.Debug(prefix + " file '" + fileUrl
         + "' domain '" + domain
         + "' rule '" + rule.Label
         + "' base64 " + isBase64.ToString()
@@ -1899,7 +1899,7 @@ public sealed partial class HttpDownloader
         newHost = record.aht(request.GetRawUrl(), out originalHost);
         if (hostValue.Length > 0)
         {
-          Logger.zr(prefix + " rebuild original host " + primaryHost + "/" + request.GetRawUrl() + " from " + originalHost + " -> " + newHost);
+          Logger.Trace(prefix + " rebuild original host " + primaryHost + "/" + request.GetRawUrl() + " from " + originalHost + " -> " + newHost);
           hostValue = hostValue.Replace(primaryHost + request.GetRawUrl(), newHost);
 
           SetHeader(prefix, request, client, "client_destination_ServiceHost_param_name", hostValue);
@@ -1927,7 +1927,7 @@ public sealed partial class HttpDownloader
 
           if (rule.IsEnabled)
           {
-            Logger.zr(prefix + " > Using BASE64 Encoding for Multipart POST of Length " + length.ToString());
+            Logger.Trace(prefix + " > Using BASE64 Encoding for Multipart POST of Length " + length.ToString());
             sendBinary = true;
 
             if (encoding.IndexOf("base64_to_multipart") > 0)
@@ -1945,7 +1945,7 @@ public sealed partial class HttpDownloader
           {
             if (isBase64)
             {
-              Logger.zr(prefix + " > Sending base64 body as binary POST");
+              Logger.Trace(prefix + " > Sending base64 body as binary POST");
               OverrideHeader(prefix, request, client, "Content-Transfer-Encoding", "base64");
             }
             else
@@ -1958,27 +1958,27 @@ public sealed partial class HttpDownloader
 
           if (logOutgoingHeaders)
           {
-            Logger.zq(prefix + " Outgoing headers:");
+            Logger.Debug(prefix + " Outgoing headers:");
             LogHeaders(item, client.Headers, true);
           }
 
           if (!sendBinary)
           {
-            Logger.zq(prefix + " Before POST to " + record.os);
+            Logger.Debug(prefix + " Before POST to " + record.os);
             response = client.UploadString(record.os, body.qy());
           }
           else
           {
-            Logger.zq(prefix + " Before binary POST to " + record.os + ", length " + length.ToString());
+            Logger.Debug(prefix + " Before binary POST to " + record.os + ", length " + length.ToString());
 
             byte[] data = new byte[0];
             if (!request.HasEntityBody())
             {
-              Logger.zq(prefix + " request has no body");
+              Logger.Debug(prefix + " request has no body");
             }
             else if (body != null)
             {
-              Logger.zq(prefix + " sending body of length " + body.aif().ToString());
+              Logger.Debug(prefix + " sending body of length " + body.aif().ToString());
               data = body.aie();
             }
 
@@ -1990,9 +1990,9 @@ public sealed partial class HttpDownloader
             sendText = false;
           }
 
-          Logger.zq(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
+          Logger.Debug(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
 
-          Logger.zp(prefix + " checking response headers");
+          Logger.Info(prefix + " checking response headers");
 
           LogHeaders(item, client.ResponseHeaders, false);
         }
@@ -2000,13 +2000,13 @@ public sealed partial class HttpDownloader
         {
           Interlocked.Increment(ref errorCount);
 
-          Logger.zk(prefix + " Error POSTing to host " + record.op + " for file '" + record.oq + "' #" + record.ov);
-          Logger.zk(prefix + " Error POSTing to host " + record.op + " #" + record.ov + " for file '" + record.oq + "': " + ex.Message);
-          Logger.zk(prefix + " Upload url " + record.os);
+          Logger.Error(prefix + " Error POSTing to host " + record.op + " for file '" + record.oq + "' #" + record.ov);
+          Logger.Error(prefix + " Error POSTing to host " + record.op + " #" + record.ov + " for file '" + record.oq + "': " + ex.Message);
+          Logger.Error(prefix + " Upload url " + record.os);
 
           if (body != null)
           {
-            Logger.zk(prefix + " ContentSize - " + body.aif().ToString());
+            Logger.Error(prefix + " ContentSize - " + body.aif().ToString());
           }
 
           sendText = false;
@@ -2016,26 +2016,26 @@ public sealed partial class HttpDownloader
       }
       else if (rule.IsEnabled)
       {
-        Logger.zq(prefix + " Downloading binary data");
-        Logger.zr(prefix + " Download url " + record.os);
+        Logger.Debug(prefix + " Downloading binary data");
+        Logger.Trace(prefix + " Download url " + record.os);
 
         bool downloaded = true;
         try
         {
           byte[] data = client.DownloadData(record.os);
 
-          Logger.zq(prefix + " DownloadData finished for " + record.os);
+          Logger.Debug(prefix + " DownloadData finished for " + record.os);
           LogHeaders(item, client.ResponseHeaders, false);
 
-          Logger.zq(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
+          Logger.Debug(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
 
-          Logger.zr(prefix + " Downloaded length: " + data.Length.ToString());
+          Logger.Trace(prefix + " Downloaded length: " + data.Length.ToString());
           WriteBytes(ref record, data, data.Length, FetchResult.Ok, rule.Label, fileUrl);
         }
         catch (Exception ex)
         {
-          Logger.zk(prefix + " Error downloading data");
-          Logger.zq(prefix + ex.ToString());
+          Logger.Error(prefix + " Error downloading data");
+          Logger.Debug(prefix + ex.ToString());
 
           downloaded = false;
         }
@@ -2043,7 +2043,7 @@ public sealed partial class HttpDownloader
         {
           Interlocked.Increment(ref errorCount);
 
-          Logger.zk(prefix + " Error Downloading Data For File Request - Nothing To Send");
+          Logger.Error(prefix + " Error Downloading Data For File Request - Nothing To Send");
           byte[] empty = new byte[1];
 
           WriteBytes(ref record, empty, 0, FetchResult.BadRequest, rule.Label, fileUrl);
@@ -2052,11 +2052,11 @@ public sealed partial class HttpDownloader
       }
       else
       {
-        Logger.zq(prefix + " Using Get To Download " + record.os);
+        Logger.Debug(prefix + " Using Get To Download " + record.os);
         try
         {
           Stream stream = client.OpenRead(record.os);
-          Logger.zq(prefix + " reading response stream");
+          Logger.Debug(prefix + " reading response stream");
 
           using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
           {
@@ -2064,27 +2064,27 @@ public sealed partial class HttpDownloader
             reader.Close();
           }
           stream.Close();
-          Logger.zq(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
+          Logger.Debug(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
         }
         catch (Exception ex)
         {
           Interlocked.Increment(ref errorCount);
 
-          Logger.zk(prefix + " Error reading response >>>" + ex.ToString());
+          Logger.Error(prefix + " Error reading response >>>" + ex.ToString());
         }
       }
 
       if (sendText)
       {
-        Logger.zr(prefix + " Response from " + record.op + ":" + record.ov + " - " + record.oq + ", length " + response.Length.ToString() + " characters");
+        Logger.Trace(prefix + " Response from " + record.op + ":" + record.ov + " - " + record.oq + ", length " + response.Length.ToString() + " characters");
 
         if (response.Length < 512)
         {
-          Logger.zr("] " + response);
+          Logger.Trace("] " + response);
         }
         else
         {
-          Logger.zr("] " + response.Substring(0, 128) + "...");
+          Logger.Trace("] " + response.Substring(0, 128) + "...");
         }
 
         WriteText(ref record, response, FetchResult.Ok, string.Empty);
@@ -2093,7 +2093,7 @@ public sealed partial class HttpDownloader
       {
         if (uploaded)
         {
-          Logger.zr(prefix + " Response from " + record.op + ":" + record.ov + " - " + record.oq + ", length " + responseBytes.Length.ToString() + " bytes");
+          Logger.Trace(prefix + " Response from " + record.op + ":" + record.ov + " - " + record.oq + ", length " + responseBytes.Length.ToString() + " bytes");
           WriteBytes(ref record, responseBytes, responseBytes.Length, FetchResult.Ok, "base64", null);
         }
       }
@@ -2178,11 +2178,11 @@ public sealed partial class HttpDownloader
 
     if (record.ot.ToLower() == "--post--")
     {
-      Logger.zq(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
-      Logger.zq("[POST]");
-      Logger.zq(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
+      Logger.Debug(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
+      Logger.Debug("[POST]");
+      Logger.Debug(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
 
-      Logger.zq("downloading -> " + url);
+      Logger.Debug("downloading -> " + url);
       LogHeaders(null, client.Headers, true);
       client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
 
@@ -2195,7 +2195,7 @@ public sealed partial class HttpDownloader
       catch (Exception ex)
       {
         response = string.Empty;
-        Logger.zk("ERROR: GetFormType: " + url + ". " + ex.Message);
+        Logger.Error("ERROR: GetFormType: " + url + ". " + ex.Message);
         failed = true;
       }
 
@@ -2204,15 +2204,15 @@ public sealed partial class HttpDownloader
         return FetchResult.ServerError;
       }
 
-      Logger.zq("HTTP STATUS CODE: " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
-      Logger.zp(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
+      Logger.Debug("HTTP STATUS CODE: " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
+      Logger.Info(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
       LogHeaders(null, client.ResponseHeaders, false);
     }
     else if (record.ot.ToLower() == "--get--")
     {
-      Logger.zq(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
-      Logger.zq("[GET]");
-      Logger.zq(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
+      Logger.Debug(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
+      Logger.Debug("[GET]");
+      Logger.Debug(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
 
       stream = client.OpenRead(url);
       reader = new StreamReader(stream, Encoding.UTF8);
@@ -2307,7 +2307,7 @@ public sealed partial class HttpDownloader
       FileInfo info = new FileInfo(path);
 
       string label = "Content/FileData/" + info.Name + "] ";
-      Logger.zq("Sending file NAME:" + info.Name + "' content size = " + info.Length.ToString() + " bytes");
+      Logger.Debug("Sending file NAME:" + info.Name + "' content size = " + info.Length.ToString() + " bytes");
 
       if (!string.IsNullOrEmpty(encoding))
       {
@@ -2335,12 +2335,12 @@ public sealed partial class HttpDownloader
         }
       }
       output.Close();
-      Logger.zq("File written to response stream (" + written.ToString() + " of " + info.Length + " bytes");
+      Logger.Debug("File written to response stream (" + written.ToString() + " of " + info.Length + " bytes");
     }
     catch (Exception ex)
     {
-      Logger.zk("GetBytesFromFile: Failed");
-      Logger.zk(ex.ToString());
+      Logger.Error("GetBytesFromFile: Failed");
+      Logger.Error(ex.ToString());
     }
   }
 
@@ -2399,19 +2399,19 @@ public sealed partial class HttpDownloader
         binary = false;
         if (!redirect.StartsWith("file:///"))
         {
-          Logger.zq(prefix + " VIA MAPPING PATH");
+          Logger.Debug(prefix + " VIA MAPPING PATH");
           response.GetHeaders()["X-Sendfile"] = "TEST-CTRLC(" + redirect + "/>";
         }
         else
         {
-          Logger.zq(prefix + " VIA REDIRECT");
+          Logger.Debug(prefix + " VIA REDIRECT");
           response.GetHeaders()["Location"] = "http://" + redirect.Substring(8);
         }
       }
 
       response.SetContentLength64((long)length);
 
-      if (Logger.alw(Logger.ch.Debug))
+      if (Logger.IsEnabled(Logger.Level.Debug))
       {
         if (!binary)
         {
@@ -2428,15 +2428,15 @@ public sealed partial class HttpDownloader
 
       Stream output = response.GetOutputStream();
 
-      Logger.zq(prefix + " writing " + length.ToString());
+      Logger.Debug(prefix + " writing " + length.ToString());
       output.Write(data, 0, length);
-      Logger.zq(prefix + " written");
+      Logger.Debug(prefix + " written");
       output.Close();
     }
     catch (Exception ex)
     {
-      Logger.zk(prefix + " failed to write response");
-      Logger.zq(prefix + ex.ToString());
+      Logger.Error(prefix + " failed to write response");
+      Logger.Debug(prefix + ex.ToString());
     }
   }
 

@@ -8,7 +8,7 @@ public static class Logger
     /// <summary>
     /// Log levels, least severe first.
     /// </summary>
-    public enum ch
+    public enum Level
     {
         Debug,
         Trace,
@@ -17,12 +17,12 @@ public static class Logger
         Error
     }
 
-    private static readonly ch level = ch.Info;
+    private static readonly Level level = Level.Info;
 
     /// <summary>
     /// True if messages of the given level are written.
     /// </summary>
-    public static bool alw(ch wanted)
+    public static bool IsEnabled(Level wanted)
     {
         return wanted >= level;
     }
@@ -30,57 +30,47 @@ public static class Logger
     /// <summary>
     /// True if every message, debug ones included, is written.
     /// </summary>
-    public static bool ze()
+    public static bool IsDebugEnabled()
     {
-        return alw(ch.Debug);
+        return IsEnabled(Level.Debug);
     }
 
     /// <summary>
     /// The lowest level written.
     /// </summary>
-    public static ch alt()
+    public static Level GetLevel()
     {
         return level;
     }
 
-    public static void zq(string message)
+    public static void Debug(string message)
     {
-        Write(ch.Debug, message);
+        Write(Level.Debug, message);
     }
 
-    public static void zt(string message)
+    public static void Trace(string message)
     {
-        Write(ch.Debug, message);
+        Write(Level.Trace, message);
     }
 
-    public static void zr(string message)
+    public static void Info(string message)
     {
-        Write(ch.Trace, message);
+        Write(Level.Info, message);
     }
 
-    public static void zp(string message)
+    public static void Warning(string message)
     {
-        Write(ch.Info, message);
+        Write(Level.Warning, message);
     }
 
-    public static void zl(string message)
+    public static void Error(string message)
     {
-        Write(ch.Warning, message);
+        Write(Level.Error, message);
     }
 
-    public static void zk(string message)
+    private static void Write(Level wanted, string message)
     {
-        Write(ch.Error, message);
-    }
-
-    public static void zi(string message)
-    {
-        Write(ch.Error, message);
-    }
-
-    private static void Write(ch wanted, string message)
-    {
-        if (alw(wanted))
+        if (IsEnabled(wanted))
         {
             Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + wanted + " " + message);
         }
