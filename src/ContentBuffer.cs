@@ -12,7 +12,7 @@ public sealed class ContentBuffer
     /// <summary>
     /// True if the body is marked as base64.
     /// </summary>
-    public bool qw;
+    public bool IsBase64;
 
     public ContentBuffer()
     {
@@ -20,18 +20,18 @@ public sealed class ContentBuffer
 
     public ContentBuffer(string text)
     {
-        qy(text);
+        SetText(text);
     }
 
     public ContentBuffer(byte[] data)
     {
-        qy(data);
+        SetBytes(data);
     }
 
     /// <summary>
     /// True if the body is held as bytes.
     /// </summary>
-    public bool qv
+    public bool IsBinary
     {
         get { return data != null; }
     }
@@ -39,18 +39,18 @@ public sealed class ContentBuffer
     /// <summary>
     /// The body as text; bytes are read as UTF-8.
     /// </summary>
-    public string qy()
+    public string GetText()
     {
-        return qv ? Encoding.UTF8.GetString(data) : text;
+        return IsBinary ? Encoding.UTF8.GetString(data) : text;
     }
 
-    public void qy(string value)
+    public void SetText(string value)
     {
         text = value;
         data = null;
     }
 
-    public void qy(byte[] value)
+    public void SetBytes(byte[] value)
     {
         data = value;
     }
@@ -58,24 +58,24 @@ public sealed class ContentBuffer
     /// <summary>
     /// The body's bytes in base64.
     /// </summary>
-    public string qz()
+    public string ToBase64()
     {
-        return Convert.ToBase64String(aie());
+        return Convert.ToBase64String(GetBytes());
     }
 
     /// <summary>
     /// The body as bytes; text is written as UTF-8.
     /// </summary>
-    public byte[] aie()
+    public byte[] GetBytes()
     {
-        return qv ? data : Encoding.UTF8.GetBytes(text);
+        return IsBinary ? data : Encoding.UTF8.GetBytes(text);
     }
 
     /// <summary>
     /// Length in bytes, or in characters for text.
     /// </summary>
-    public int aif()
+    public int GetLength()
     {
-        return qv ? data.Length : text.Length;
+        return IsBinary ? data.Length : text.Length;
     }
 }

@@ -168,7 +168,7 @@ public sealed class CrashRecord
     /// </summary>
     public string px(out string data)
     {
-        data = body == null ? string.Empty : body.qy();
+        data = body == null ? string.Empty : body.GetText();
         return ahw();
     }
 
@@ -218,7 +218,7 @@ public sealed class CrashRecord
     /// </summary>
     public bool py()
     {
-        return uploadPostFiles || body == null || body.aif() == 0;
+        return uploadPostFiles || body == null || body.GetLength() == 0;
     }
 
     /// <summary>

@@ -1196,15 +1196,15 @@ public sealed partial class HttpDownloader
     }
 
     text += "\r\n";
-    if (body.aif() > 0)
+    if (body.GetLength() > 0)
     {
-      if (!body.qv)
+      if (!body.IsBinary)
       {
-        text += "<TEST-XXL-BODY-LENGTH(" + body.aif().ToString();
+        text += "<TEST-XXL-BODY-LENGTH(" + body.GetLength().ToString();
       }
       else
       {
-        text += body.qy();
+        text += body.GetText();
       }
     }
 
@@ -1242,11 +1242,11 @@ public sealed partial class HttpDownloader
 
     if (encoding.Equals("text"))
     {
-      buffer.qy(Encoding.UTF8.GetString(stream.ToArray()));
+      buffer.SetText(Encoding.UTF8.GetString(stream.ToArray()));
     }
     else
     {
-      buffer.qy(stream.ToArray());
+      buffer.SetBytes(stream.ToArray());
     }
 
     Logger.Debug(prefix + " WRITE STREAM - " + written.ToString() + " Bytes written out of " + total.ToString() + " Bytes. " + buffer.GetHashCode().ToString("X8"));
@@ -1323,14 +1323,14 @@ public sealed partial class HttpDownloader
       Logger.Debug(prefix + " Content-Transfer-Encoding is " + encoding);
 
       ViewOptions rule = FindRuleByPrefix(encoding);
-      body.qw = false;
+      body.IsBase64 = false;
 
       if (encoding.ToLower().IndexOf("base64") > 0)
       {
         Logger.Debug(prefix + " Decode Base64 As Value");
 
         rule = new ViewOptions(true, rule.IsLocked, rule.IsVisible, rule.Label, rule.IsArchived);
-        body.qw = true;
+        body.IsBase64 = true;
       }
 
       if ((int)context.GetRequest().GetContentLength() > 0)
@@ -1343,12 +1343,12 @@ public sealed partial class HttpDownloader
 
         using (StreamReader reader = new StreamReader(context.GetRequest().GetInputStream(), Encoding.UTF8))
         {
-          body.qy(reader.ReadToEnd());
+          body.SetText(reader.ReadToEnd());
           reader.Close();
         }
       }
 
-      Logger.Debug(prefix + " Body length " + body.aif().ToString());
+      Logger.Debug(prefix + " Body length " + body.GetLength().ToString());
 
       item.qg(body);
     }
@@ -1382,7 +1382,7 @@ public sealed partial class HttpDownloader
     }
     if (body != null)
     {
-      length = body.aif();
+      length = body.GetLength();
     }
     string session = record.oq;
     if (string.IsNullOrEmpty(session))
@@ -1445,13 +1445,13 @@ public sealed partial class HttpDownloader
       if (length > 0)
       {
         shown = length;
-        if (!body.qv)
+        if (!body.IsBinary)
         {
-          text = body.qy();
+          text = body.GetText();
         }
-        else if (body.qv && body.qw)
+        else if (body.IsBinary && body.IsBase64)
         {
-          text = body.qz();
+          text = body.ToBase64();
         }
         else
         {
@@ -1466,13 +1466,13 @@ public sealed partial class HttpDownloader
     else
     {
       shown = maxLogLength - 2;
-      if (!body.qv)
+      if (!body.IsBinary)
       {
-        text = body.qy();
+        text = body.GetText();
       }
-      else if (body.qv && body.qw)
+      else if (body.IsBinary && body.IsBase64)
       {
-        text = body.qz();
+        text = body.ToBase64();
       }
       else
       {
@@ -1579,9 +1579,9 @@ public sealed partial class HttpDownloader
         allowed = false;
 
         ContentBuffer body = item.qg();
-        if (body != null && body.qw && body.aif() > 15 && body.aif() < 140)
+        if (body != null && body.IsBase64 && body.GetLength() > 15 && body.GetLength() < 140)
         {
-          allowed = IsControlMessage(body.qy());
+          allowed = IsControlMessage(body.GetText());
         }
       }
     }
@@ -1922,7 +1922,7 @@ public sealed partial class HttpDownloader
           int length = 0;
           if (body != null)
           {
-            length = body.aif();
+            length = body.GetLength();
           }
 
           if (rule.IsEnabled)
@@ -1965,7 +1965,7 @@ public sealed partial class HttpDownloader
           if (!sendBinary)
           {
             Logger.Debug(prefix + " Before POST to " + record.os);
-            response = client.UploadString(record.os, body.qy());
+            response = client.UploadString(record.os, body.GetText());
           }
           else
           {
@@ -1978,8 +1978,8 @@ public sealed partial class HttpDownloader
             }
             else if (body != null)
             {
-              Logger.Debug(prefix + " sending body of length " + body.aif().ToString());
-              data = body.aie();
+              Logger.Debug(prefix + " sending body of length " + body.GetLength().ToString());
+              data = body.GetBytes();
             }
 
             responseBytes = client.UploadData(record.os, data);
@@ -2006,7 +2006,7 @@ public sealed partial class HttpDownloader
 
           if (body != null)
           {
-            Logger.Error(prefix + " ContentSize - " + body.aif().ToString());
+            Logger.Error(prefix + " ContentSize - " + body.GetLength().ToString());
           }
 
           sendText = false;
@@ -2421,7 +2421,7 @@ public sealed partial class HttpDownloader
         else
         {
           ContentBuffer buffer = new ContentBuffer(data);
-          buffer.qw = packed;
+          buffer.IsBase64 = packed;
           LogEntry(false, ref record, length, buffer);
         }
       }
