@@ -1030,7 +1030,7 @@ public sealed partial class HttpDownloader
         continue;
       }
 
-      string key = item.qf.op;
+      string key = item.Record.op;
       if (key.Length == 0)
       {
         key = "needs_scoket";
@@ -1066,10 +1066,10 @@ public sealed partial class HttpDownloader
 
     if (item != null)
     {
-      prefix = "Thread# " + item.qc.ToString() + " ";
-      if (item.qf != null)
+      prefix = "Thread# " + item.Number.ToString() + " ";
+      if (item.Record != null)
       {
-        prefix = prefix + item.qf.op + " / " + item.qf.oq + " #" + item.qf.ov + " ";
+        prefix = prefix + item.Record.op + " / " + item.Record.oq + " #" + item.Record.ov + " ";
       }
     }
 
@@ -1264,17 +1264,17 @@ public sealed partial class HttpDownloader
 
     QueueItem item = (QueueItem)state;
 
-    if (item.qb == null)
+    if (item.Context == null)
     {
       Logger.Error("Missing TcpClient.");
       return null;
     }
 
-    HttpContext context = item.qb;
+    HttpContext context = item.Context;
     bool fullUri = false;
     ContentBuffer body = new ContentBuffer();
 
-    string prefix = "Thread# " + item.qc.ToString() + "] ";
+    string prefix = "Thread# " + item.Number.ToString() + "] ";
     bool licensed = HasValidLicense();
 
     if (licensed)
@@ -1350,7 +1350,7 @@ public sealed partial class HttpDownloader
 
       Logger.Debug(prefix + " Body length " + body.GetLength().ToString());
 
-      item.qg(body);
+      item.SetBody(body);
     }
 
     if (DumpBodies)
@@ -1358,18 +1358,18 @@ public sealed partial class HttpDownloader
       WriteRequestFile(path, "request", context.GetRequest().GetRawUrl(), context.GetRequest().GetHeaders(), body);
     }
 
-    item.qf = new CrashRecord(
+    item.Record = new CrashRecord(
       name,
       context.GetRequest().GetRawUrl(),
       context,
       GetRequestValue,
-      item.qc,
+      item.Number,
       uploadPostFiles,
       ref body
       );
 
-    item.qf.oo = context.GetRequest().GetRemoteAddress();
-    Logger.Debug(prefix + item.qf.ahz());
+    item.Record.oo = context.GetRequest().GetRemoteAddress();
+    Logger.Debug(prefix + item.Record.ahz());
     return item;
   }
 
@@ -1538,15 +1538,15 @@ public sealed partial class HttpDownloader
   {
     QueueItem item = (QueueItem)state;
 
-    HttpContext context = item.qb;
-    CrashRecord record = item.qf;
+    HttpContext context = item.Context;
+    CrashRecord record = item.Record;
 
     string target = string.Empty;
     string result = string.Empty;
 
-    int status = item.aid();
+    int status = item.GetStatusCode();
 
-    string prefix = "Thread# " + item.qc.ToString() + "] ";
+    string prefix = "Thread# " + item.Number.ToString() + "] ";
 
     string continuation = "CONTINUATION = (YES) ";
     if (!record.ox)
@@ -1561,10 +1561,10 @@ public sealed partial class HttpDownloader
       + continuation
       + " status " + status.ToString());
 
-    LogEntry(true, ref record, status, item.qg());
+    LogEntry(true, ref record, status, item.GetBody());
     if (requestFilter != null && !record.ahv())
     {
-      record.px(requestFilter(ref record, item.qg(), record.pg));
+      record.px(requestFilter(ref record, item.GetBody(), record.pg));
     }
 
     bool allowed = record.qa();
@@ -1578,7 +1578,7 @@ public sealed partial class HttpDownloader
       {
         allowed = false;
 
-        ContentBuffer body = item.qg();
+        ContentBuffer body = item.GetBody();
         if (body != null && body.IsBase64 && body.GetLength() > 15 && body.GetLength() < 140)
         {
           allowed = IsControlMessage(body.GetText());
@@ -1601,11 +1601,11 @@ public sealed partial class HttpDownloader
         if (url.EndsWith("bad_response") || target.Length == 0)
         {
           Logger.Debug(prefix + " initiating session, url '" + url + "' force url '" + forceUrl);
-          responseAction(true, ref record, item.qg(), url, forceUrl, ref result);
+          responseAction(true, ref record, item.GetBody(), url, forceUrl, ref result);
         }
         else if (record.py())
         {
-          responseAction(false, ref record, item.qg(), target, formData, ref result);
+          responseAction(false, ref record, item.GetBody(), target, formData, ref result);
         }
       }
       else
@@ -1614,7 +1614,7 @@ public sealed partial class HttpDownloader
 
         if (retryOnFailure)
         {
-          SendRequest(ref record, item.qg(), ref item);
+          SendRequest(ref record, item.GetBody(), ref item);
         }
         else
         {
@@ -1631,11 +1631,11 @@ public sealed partial class HttpDownloader
     }
 
     DateTime now = DateTime.Now;
-    TimeSpan elapsed = now.Subtract(item.qd);
+    TimeSpan elapsed = now.Subtract(item.ReceivedAt);
 
     int duration = (int)(elapsed.TotalMilliseconds + 0.5);
 
-    int average = AddAndAverage(ref totalDuration, duration, item.qc);
+    int average = AddAndAverage(ref totalDuration, duration, item.Number);
     string speed = " ms";
     if (duration > 1000)
     {
@@ -1644,7 +1644,7 @@ public sealed partial class HttpDownloader
     }
 
     string summary = prefix
-      + " request " + item.qc.ToString()
+      + " request " + item.Number.ToString()
       + " took "
       + duration.ToString()
       + speed

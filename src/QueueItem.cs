@@ -8,36 +8,36 @@ public sealed class QueueItem
     /// <summary>
     /// The request's context.
     /// </summary>
-    public HttpContext qb;
+    public HttpContext Context;
     /// <summary>
     /// Worker number.
     /// </summary>
-    public int qc;
+    public int Number;
     /// <summary>
     /// Time the request was received.
     /// </summary>
-    public DateTime qd = DateTime.Now;
+    public DateTime ReceivedAt = DateTime.Now;
     /// <summary>
     /// The request's record.
     /// </summary>
-    public CrashRecord qf;
+    public CrashRecord Record;
     private ContentBuffer body;
 
     public QueueItem(HttpContext context, int number)
     {
-        qb = context;
-        qc = number;
+        Context = context;
+        Number = number;
     }
 
     /// <summary>
     /// The request body, or null if it had none.
     /// </summary>
-    public ContentBuffer qg()
+    public ContentBuffer GetBody()
     {
         return body;
     }
 
-    public void qg(ContentBuffer value)
+    public void SetBody(ContentBuffer value)
     {
         body = value;
     }
@@ -45,8 +45,8 @@ public sealed class QueueItem
     /// <summary>
     /// Status code the response has now.
     /// </summary>
-    public int aid()
+    public int GetStatusCode()
     {
-        return qb.GetResponse().GetStatusCode();
+        return Context.GetResponse().GetStatusCode();
     }
 }
