@@ -14,53 +14,53 @@ public sealed class CrashRecord
     /// <summary>
     /// Host key; requests are queued by it.
     /// </summary>
-    public string op;
+    public string HostKey;
     /// <summary>
     /// File path.
     /// </summary>
-    public string oq;
+    public string FilePath;
     /// <summary>
     /// Target URL of a forwarded request.
     /// </summary>
-    public string os;
+    public string TargetUrl;
     /// <summary>
     /// Mode: the request's method (--UPLOAD--, --URI-FULL--, --get--, --post-- or a plain one).
     /// </summary>
-    public string ot;
+    public string Mode;
     /// <summary>
     /// Method used towards the target; the mode as well.
     /// </summary>
-    public string ou;
+    public string Method;
     /// <summary>
     /// Request number.
     /// </summary>
-    public int ov;
+    public int RequestNumber;
     /// <summary>
     /// Worker number.
     /// </summary>
-    public int ow;
+    public int WorkerNumber;
     /// <summary>
     /// Mirror request.
     /// </summary>
-    public bool ox;
+    public bool Mirror;
     /// <summary>
     /// Context, user and authorization values handed on to the target.
     /// </summary>
-    public string pb;
-    public string pc;
-    public string pd;
+    public string ContextValue;
+    public string UserValue;
+    public string AuthorizationValue;
     /// <summary>
     /// The request's HttpContext.
     /// </summary>
-    public object pe;
+    public HttpContext Context;
     /// <summary>
     /// The requested URL (path and query).
     /// </summary>
-    public string pg;
+    public string Url;
     /// <summary>
     /// The client's address.
     /// </summary>
-    public string oo;
+    public string RemoteAddress;
 
     private string name;
     private Func<object, string, string, string> reader;
@@ -71,29 +71,29 @@ public sealed class CrashRecord
     public CrashRecord(string name, string url, HttpContext context, Func<object, string, string, string> reader, int number, bool uploadPostFiles, ref ContentBuffer body)
     {
         this.name = name;
-        this.pg = url;
-        this.pe = context;
+        this.Url = url;
+        this.Context = context;
         this.reader = reader;
-        this.ow = number;
+        this.WorkerNumber = number;
         this.uploadPostFiles = uploadPostFiles;
         this.body = body;
 
-        op = ahr("px_APPAUTHORITY", string.Empty);
-        oq = ahr("file_relpath", string.Empty);
-        os = ahr("--first_header_x_frontend_proxy_url--", string.Empty);
-        ot = ahr("--uri-full--", string.Empty);
-        ou = ot;
-        ValueParser.TryParseInt(ahr("class_overwrite_nb2_db___history", "0"), out ov);
-        ValueParser.TryParseBool(ahr("mirror_request_number", "false"), out ox);
-        pb = ahr("--optional_header_x_standart_ich_context_header--", string.Empty);
-        pc = ahr("--optional_header_x_standart_ich_user_header--", string.Empty);
-        pd = ahr("--optional_header_x_standart_authorization_header--", string.Empty);
+        HostKey = GetValue("px_APPAUTHORITY", string.Empty);
+        FilePath = GetValue("file_relpath", string.Empty);
+        TargetUrl = GetValue("--first_header_x_frontend_proxy_url--", string.Empty);
+        Mode = GetValue("--uri-full--", string.Empty);
+        Method = Mode;
+        ValueParser.TryParseInt(GetValue("class_overwrite_nb2_db___history", "0"), out RequestNumber);
+        ValueParser.TryParseBool(GetValue("mirror_request_number", "false"), out Mirror);
+        ContextValue = GetValue("--optional_header_x_standart_ich_context_header--", string.Empty);
+        UserValue = GetValue("--optional_header_x_standart_ich_user_header--", string.Empty);
+        AuthorizationValue = GetValue("--optional_header_x_standart_authorization_header--", string.Empty);
     }
 
     /// <summary>
     /// Starts a new list of messages.
     /// </summary>
-    public static void ahq()
+    public static void ClearMessages()
     {
         lock (messages)
         {
@@ -104,7 +104,7 @@ public sealed class CrashRecord
     /// <summary>
     /// Keeps a message with its source.
     /// </summary>
-    public static void pw(string message, string source)
+    public static void AddMessage(string message, string source)
     {
         lock (messages)
         {
@@ -112,15 +112,15 @@ public sealed class CrashRecord
         }
     }
 
-    public static void pw(string message)
+    public static void AddMessage(string message)
     {
-        pw(message, string.Empty);
+        AddMessage(message, string.Empty);
     }
 
     /// <summary>
     /// The kept messages, numbered from 1.
     /// </summary>
-    public static Dictionary<string, LogEntry> px()
+    public static Dictionary<string, LogEntry> GetMessages()
     {
         lock (messages)
         {
@@ -131,34 +131,34 @@ public sealed class CrashRecord
     /// <summary>
     /// A value of the request, or the fallback.
     /// </summary>
-    public string ahr(string key, string fallback)
+    public string GetValue(string key, string fallback)
     {
-        return reader(pe, key, fallback);
+        return reader(Context, key, fallback);
     }
 
     /// <summary>
     /// The local file to serve, with the host key it is served for.
     /// </summary>
-    public string ahs(out string root)
+    public string GetLocalFile(out string hostKey)
     {
-        root = op;
-        return oq;
+        hostKey = HostKey;
+        return FilePath;
     }
 
     /// <summary>
     /// The target URL without its query, for the host that asked for the given path.
     /// </summary>
-    public string aht(string path, out string originalHost)
+    public string GetTargetAddress(string path, out string originalHost)
     {
         string query;
-        originalHost = op + path;
-        return px(os, out query);
+        originalHost = HostKey + path;
+        return SplitQuery(TargetUrl, out query);
     }
 
     /// <summary>
     /// Sets whether the request is let through (HttpDownloader's request filter).
     /// </summary>
-    public void px(bool value)
+    public void SetAllowed(bool value)
     {
         allowed = value;
     }
@@ -166,16 +166,16 @@ public sealed class CrashRecord
     /// <summary>
     /// The requested URL, with the body's text as form data.
     /// </summary>
-    public string px(out string data)
+    public string GetUrl(out string data)
     {
         data = body == null ? string.Empty : body.GetText();
-        return ahw();
+        return GetUrl();
     }
 
     /// <summary>
     /// Splits a URL at its query.
     /// </summary>
-    public string px(string url, out string query)
+    public string SplitQuery(string url, out string query)
     {
         int index = url.IndexOf('?');
         if (index < 0)
@@ -190,33 +190,33 @@ public sealed class CrashRecord
     /// <summary>
     /// True if the request names no target URL: the upload path, served here.
     /// </summary>
-    public bool ahv()
+    public bool IsUpload()
     {
-        return os.Length == 0;
+        return TargetUrl.Length == 0;
     }
 
-    public string ahw()
+    public string GetUrl()
     {
-        return pg;
+        return Url;
     }
 
     /// <summary>
     /// The query handed on to the form URL.
     /// </summary>
-    public string ahy()
+    public string GetQuery()
     {
-        return ahr("query", string.Empty);
+        return GetValue("query", string.Empty);
     }
 
-    public string ahz()
+    public string Describe()
     {
-        return name + " " + ot + " " + pg + " host '" + op + "' file '" + oq + "' target '" + os + "'";
+        return name + " " + Mode + " " + Url + " host '" + HostKey + "' file '" + FilePath + "' target '" + TargetUrl + "'";
     }
 
     /// <summary>
     /// True if the response action may serve the request: posted files only when they are wanted.
     /// </summary>
-    public bool py()
+    public bool MayServe()
     {
         return uploadPostFiles || body == null || body.GetLength() == 0;
     }
@@ -224,12 +224,12 @@ public sealed class CrashRecord
     /// <summary>
     /// True if the record names a host, so its values may go out as headers.
     /// </summary>
-    public bool pz()
+    public bool HasHost()
     {
-        return op.Length > 0;
+        return HostKey.Length > 0;
     }
 
-    public bool qa()
+    public bool IsAllowed()
     {
         return allowed;
     }

@@ -928,7 +928,7 @@ public sealed partial class HttpDownloader
     if (started)
     {
       Logger.Info("Program '" + name + "' started");
-      CrashRecord.ahq();
+      CrashRecord.ClearMessages();
 
       ThreadPool.SetMaxThreads(workerThreads, ioThreads);
 
@@ -941,7 +941,7 @@ public sealed partial class HttpDownloader
   public void WriteMessage(string message, string source)
   {
     Logger.Debug("Writing message");
-    CrashRecord.pw(message, source);
+    CrashRecord.AddMessage(message, source);
   }
 
   public void WriteMessageTagged(string message, string source, string tag)
@@ -951,17 +951,17 @@ public sealed partial class HttpDownloader
 
   public void PostMessage(string message)
   {
-    CrashRecord.pw(message);
+    CrashRecord.AddMessage(message);
   }
 
   public Dictionary<string, LogEntry> GetCacheEntries()
   {
-    return CrashRecord.px();
+    return CrashRecord.GetMessages();
   }
 
   public string GetCachedValue(ref CrashRecord record, string key, string fallback)
   {
-    return record.ahr(key, fallback);
+    return record.GetValue(key, fallback);
   }
 
   private void CheckLogLock()
@@ -1030,7 +1030,7 @@ public sealed partial class HttpDownloader
         continue;
       }
 
-      string key = item.Record.op;
+      string key = item.Record.HostKey;
       if (key.Length == 0)
       {
         key = "needs_scoket";
@@ -1069,7 +1069,7 @@ public sealed partial class HttpDownloader
       prefix = "Thread# " + item.Number.ToString() + " ";
       if (item.Record != null)
       {
-        prefix = prefix + item.Record.op + " / " + item.Record.oq + " #" + item.Record.ov + " ";
+        prefix = prefix + item.Record.HostKey + " / " + item.Record.FilePath + " #" + item.Record.RequestNumber + " ";
       }
     }
 
@@ -1368,8 +1368,8 @@ public sealed partial class HttpDownloader
       ref body
       );
 
-    item.Record.oo = context.GetRequest().GetRemoteAddress();
-    Logger.Debug(prefix + item.Record.ahz());
+    item.Record.RemoteAddress = context.GetRequest().GetRemoteAddress();
+    Logger.Debug(prefix + item.Record.Describe());
     return item;
   }
 
@@ -1384,7 +1384,7 @@ public sealed partial class HttpDownloader
     {
       length = body.GetLength();
     }
-    string session = record.oq;
+    string session = record.FilePath;
     if (string.IsNullOrEmpty(session))
     {
       session = "Thread# " + name + "] ";
@@ -1399,14 +1399,14 @@ public sealed partial class HttpDownloader
       Interlocked.Decrement(ref activeRequests);
     }
 
-    string line = "Thread# " + record.ow.ToString() + "] "
+    string line = "Thread# " + record.WorkerNumber.ToString() + "] "
       + string.Format("Active_Thread# {0}; ", activeRequests.ToString())
       + " "
-      + string.Format("ContentSize# {0}", record.ow.ToString())
+      + string.Format("ContentSize# {0}", record.WorkerNumber.ToString())
       + "-"
-      + string.Format("ContentType# '{0}'; ", record.ov.ToString())
+      + string.Format("ContentType# '{0}'; ", record.RequestNumber.ToString())
       + " / "
-      + string.Format("'{0}'", record.op);
+      + string.Format("'{0}'", record.HostKey);
 
     if (starting)
     {
@@ -1433,12 +1433,12 @@ public sealed partial class HttpDownloader
     string text;
     if (length == 0 || maxLogLength < 2)
     {
-      length = record.pg.Length;
+      length = record.Url.Length;
       if (length > maxLogLength)
       {
         length = maxLogLength;
       }
-      text = record.ot + " " + record.pg.Substring(0, length);
+      text = record.Mode + " " + record.Url.Substring(0, length);
     }
     else if (length < maxLogLength)
     {
@@ -1549,31 +1549,31 @@ public sealed partial class HttpDownloader
     string prefix = "Thread# " + item.Number.ToString() + "] ";
 
     string continuation = "CONTINUATION = (YES) ";
-    if (!record.ox)
+    if (!record.Mirror)
     {
       continuation = "CONTINUATION = (NO) ";
     }
 
     Logger.Trace(prefix + " API '"
-      + record.ot + " / "
-      + record.op + ":" + record.ov
-      + " / " + record.oq
+      + record.Mode + " / "
+      + record.HostKey + ":" + record.RequestNumber
+      + " / " + record.FilePath
       + continuation
       + " status " + status.ToString());
 
     LogEntry(true, ref record, status, item.GetBody());
-    if (requestFilter != null && !record.ahv())
+    if (requestFilter != null && !record.IsUpload())
     {
-      record.px(requestFilter(ref record, item.GetBody(), record.pg));
+      record.SetAllowed(requestFilter(ref record, item.GetBody(), record.Url));
     }
 
-    bool allowed = record.qa();
+    bool allowed = record.IsAllowed();
     if (!HasValidLicense())
     {
       if (
         allowed
-        && ".flv; .f4v; .wmv; .wma; .mp3; .ogg; .exe; .msi; .wav; .swf; ".IndexOf(string.Concat(record.oq, "; ")) < 0
-        && record.oq.Length != 0
+        && ".flv; .f4v; .wmv; .wma; .mp3; .ogg; .exe; .msi; .wav; .swf; ".IndexOf(string.Concat(record.FilePath, "; ")) < 0
+        && record.FilePath.Length != 0
        )
       {
         allowed = false;
@@ -1592,10 +1592,10 @@ public sealed partial class HttpDownloader
       string url = string.Empty;
       string forceUrl = string.Empty;
 
-      target = record.ahs(out formData);
-      url = record.px(out forceUrl);
+      target = record.GetLocalFile(out formData);
+      url = record.GetUrl(out forceUrl);
 
-      if (record.ahv())
+      if (record.IsUpload())
       {
         Logger.Debug(prefix + " upload - " + continuation + " url '" + url + "' target '" + target + "'");
         if (url.EndsWith("bad_response") || target.Length == 0)
@@ -1603,7 +1603,7 @@ public sealed partial class HttpDownloader
           Logger.Debug(prefix + " initiating session, url '" + url + "' force url '" + forceUrl);
           responseAction(true, ref record, item.GetBody(), url, forceUrl, ref result);
         }
-        else if (record.py())
+        else if (record.MayServe())
         {
           responseAction(false, ref record, item.GetBody(), target, formData, ref result);
         }
@@ -1746,14 +1746,14 @@ public sealed partial class HttpDownloader
   /// </summary>
   public string GetResponseBody(ref CrashRecord record)
   {
-    HttpContext context = (HttpContext)record.pe;
+    HttpContext context = record.Context;
     HttpMessage request = context.GetRequest();
     return request.GetRemoteAddress();
   }
 
   public void SendRequest(ref CrashRecord record, ContentBuffer body, ref QueueItem item)
   {
-    HttpContext context = (HttpContext)record.pe;
+    HttpContext context = record.Context;
     HttpMessage request = context.GetRequest();
 
     ViewOptions rule = null;
@@ -1762,16 +1762,16 @@ public sealed partial class HttpDownloader
     byte[] responseBytes = null;
     bool uploaded = false;
 
-    bool fullUri = record.ot.ToUpper() == "--URI-FULL--";
+    bool fullUri = record.Mode.ToUpper() == "--URI-FULL--";
 
-    string prefix = "Thread# " + record.ow.ToString() + "] ";
+    string prefix = "Thread# " + record.WorkerNumber.ToString() + "] ";
 
     string query;
     WebProxy proxy;
     string response;
     bool sendText;
 
-    Logger.Debug(prefix + " Sending request over HTTP connection '" + record.ot + "' / '" + record.op + ":8080/" + request.GetRemoteAddress());
+    Logger.Debug(prefix + " Sending request over HTTP connection '" + record.Mode + "' / '" + record.HostKey + ":8080/" + request.GetRemoteAddress());
 
     if (!licenseValid)
     {
@@ -1798,7 +1798,7 @@ public sealed partial class HttpDownloader
         client.Proxy = null;
       }
 
-      Logger.Debug(prefix + " method '" + record.ou + "' with '" + record.oq + "' to '" + record.os + "'");
+      Logger.Debug(prefix + " method '" + record.Method + "' with '" + record.FilePath + "' to '" + record.TargetUrl + "'");
 
       response = string.Empty;
 
@@ -1806,7 +1806,7 @@ public sealed partial class HttpDownloader
 
       string fileUrl = string.Empty;
 
-      string domain = record.px(record.os, out query);
+      string domain = record.SplitQuery(record.TargetUrl, out query);
       rule = FindRuleBySuffix(domain);
 
       string encoding = GetHeader(request, "Content-Transfer-Encoding", string.Empty);
@@ -1818,12 +1818,12 @@ public sealed partial class HttpDownloader
 
       if (fullUri)
       {
-        fileUrl = record.ahw();
+        fileUrl = record.GetUrl();
         rule = FindRuleByPrefix(encoding);
       }
-      else if (rule.IsArchived && record.ot.ToUpper() == "--UPLOAD--")
+      else if (rule.IsArchived && record.Mode.ToUpper() == "--UPLOAD--")
       {
-        fileUrl = record.ahw();
+        fileUrl = record.GetUrl();
         rule = FindRuleBySuffix(fileUrl);
       }
 
@@ -1845,19 +1845,19 @@ public sealed partial class HttpDownloader
       string contextValue = GetHeader(request, headerContext, string.Empty);
       if (contextValue.Length == 0)
       {
-        contextValue = record.pb;
+        contextValue = record.ContextValue;
       }
 
       string userValue = GetHeader(request, headerUser, string.Empty);
       if (userValue.Length == 0)
       {
-        userValue = record.pc;
+        userValue = record.UserValue;
       }
 
       string authorizationValue = GetHeader(request, headerAuthorization, string.Empty);
       if (authorizationValue.Length == 0)
       {
-        authorizationValue = record.pd;
+        authorizationValue = record.AuthorizationValue;
       }
 
       if (contextValue.Length > 0)
@@ -1896,7 +1896,7 @@ public sealed partial class HttpDownloader
 
       if (ipValue.Length > 0 || hostValue.Length > 0)
       {
-        newHost = record.aht(request.GetRawUrl(), out originalHost);
+        newHost = record.GetTargetAddress(request.GetRawUrl(), out originalHost);
         if (hostValue.Length > 0)
         {
           Logger.Trace(prefix + " rebuild original host " + primaryHost + "/" + request.GetRawUrl() + " from " + originalHost + " -> " + newHost);
@@ -1906,7 +1906,7 @@ public sealed partial class HttpDownloader
         }
       }
 
-      if (record.ou.ToUpper() == "--URI-FULL--")
+      if (record.Method.ToUpper() == "--URI-FULL--")
       {
         bool sendBinary = false;
 
@@ -1964,12 +1964,12 @@ public sealed partial class HttpDownloader
 
           if (!sendBinary)
           {
-            Logger.Debug(prefix + " Before POST to " + record.os);
-            response = client.UploadString(record.os, body.GetText());
+            Logger.Debug(prefix + " Before POST to " + record.TargetUrl);
+            response = client.UploadString(record.TargetUrl, body.GetText());
           }
           else
           {
-            Logger.Debug(prefix + " Before binary POST to " + record.os + ", length " + length.ToString());
+            Logger.Debug(prefix + " Before binary POST to " + record.TargetUrl + ", length " + length.ToString());
 
             byte[] data = new byte[0];
             if (!request.HasEntityBody())
@@ -1982,7 +1982,7 @@ public sealed partial class HttpDownloader
               data = body.GetBytes();
             }
 
-            responseBytes = client.UploadData(record.os, data);
+            responseBytes = client.UploadData(record.TargetUrl, data);
             response = Encoding.UTF8.GetString(responseBytes);
 
             uploaded = true;
@@ -2000,9 +2000,9 @@ public sealed partial class HttpDownloader
         {
           Interlocked.Increment(ref errorCount);
 
-          Logger.Error(prefix + " Error POSTing to host " + record.op + " for file '" + record.oq + "' #" + record.ov);
-          Logger.Error(prefix + " Error POSTing to host " + record.op + " #" + record.ov + " for file '" + record.oq + "': " + ex.Message);
-          Logger.Error(prefix + " Upload url " + record.os);
+          Logger.Error(prefix + " Error POSTing to host " + record.HostKey + " for file '" + record.FilePath + "' #" + record.RequestNumber);
+          Logger.Error(prefix + " Error POSTing to host " + record.HostKey + " #" + record.RequestNumber + " for file '" + record.FilePath + "': " + ex.Message);
+          Logger.Error(prefix + " Upload url " + record.TargetUrl);
 
           if (body != null)
           {
@@ -2017,14 +2017,14 @@ public sealed partial class HttpDownloader
       else if (rule.IsEnabled)
       {
         Logger.Debug(prefix + " Downloading binary data");
-        Logger.Trace(prefix + " Download url " + record.os);
+        Logger.Trace(prefix + " Download url " + record.TargetUrl);
 
         bool downloaded = true;
         try
         {
-          byte[] data = client.DownloadData(record.os);
+          byte[] data = client.DownloadData(record.TargetUrl);
 
-          Logger.Debug(prefix + " DownloadData finished for " + record.os);
+          Logger.Debug(prefix + " DownloadData finished for " + record.TargetUrl);
           LogHeaders(item, client.ResponseHeaders, false);
 
           Logger.Debug(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
@@ -2052,10 +2052,10 @@ public sealed partial class HttpDownloader
       }
       else
       {
-        Logger.Debug(prefix + " Using Get To Download " + record.os);
+        Logger.Debug(prefix + " Using Get To Download " + record.TargetUrl);
         try
         {
-          Stream stream = client.OpenRead(record.os);
+          Stream stream = client.OpenRead(record.TargetUrl);
           Logger.Debug(prefix + " reading response stream");
 
           using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
@@ -2076,7 +2076,7 @@ public sealed partial class HttpDownloader
 
       if (sendText)
       {
-        Logger.Trace(prefix + " Response from " + record.op + ":" + record.ov + " - " + record.oq + ", length " + response.Length.ToString() + " characters");
+        Logger.Trace(prefix + " Response from " + record.HostKey + ":" + record.RequestNumber + " - " + record.FilePath + ", length " + response.Length.ToString() + " characters");
 
         if (response.Length < 512)
         {
@@ -2093,7 +2093,7 @@ public sealed partial class HttpDownloader
       {
         if (uploaded)
         {
-          Logger.Trace(prefix + " Response from " + record.op + ":" + record.ov + " - " + record.oq + ", length " + responseBytes.Length.ToString() + " bytes");
+          Logger.Trace(prefix + " Response from " + record.HostKey + ":" + record.RequestNumber + " - " + record.FilePath + ", length " + responseBytes.Length.ToString() + " bytes");
           WriteBytes(ref record, responseBytes, responseBytes.Length, FetchResult.Ok, "base64", null);
         }
       }
@@ -2112,7 +2112,7 @@ public sealed partial class HttpDownloader
 
   public FetchResult FetchFrom(ref CrashRecord record, string address, ref string formData, ref string response)
   {
-    return FetchUrl(ref record, address, record.ox, ref formData, ref response);
+    return FetchUrl(ref record, address, record.Mirror, ref formData, ref response);
   }
 
   public FetchResult FetchUrl(ref CrashRecord record, string address, bool mirror, ref string formData, ref string response)
@@ -2140,22 +2140,22 @@ public sealed partial class HttpDownloader
     StreamReader reader;
 
     int number = Interlocked.Increment(ref requestNumber) - 1;
-    current.ov = number;
+    current.RequestNumber = number;
     response = string.Empty;
-    record.ox = mirror;
+    record.Mirror = mirror;
 
     url +=
         "px_APPAUTHORITY="
-        + Uri.EscapeDataString(record.op ?? string.Empty)
+        + Uri.EscapeDataString(record.HostKey ?? string.Empty)
         + "&file_relpath="
-        + Uri.EscapeDataString(record.oq ?? string.Empty)
+        + Uri.EscapeDataString(record.FilePath ?? string.Empty)
         + "&class_overwrite_nb2_db___history="
-        + record.ov.ToString() + "&mirror_request_number="
-        + record.ox.ToString().ToLower();
+        + record.RequestNumber.ToString() + "&mirror_request_number="
+        + record.Mirror.ToString().ToLower();
 
-    if (!string.IsNullOrEmpty(record.ahy()))
+    if (!string.IsNullOrEmpty(record.GetQuery()))
     {
-      url += "&query=" + Uri.EscapeDataString(record.ahy());
+      url += "&query=" + Uri.EscapeDataString(record.GetQuery());
     }
 
     if (!string.IsNullOrEmpty(proxyAddress))
@@ -2176,7 +2176,7 @@ public sealed partial class HttpDownloader
     client.Headers.Add("X-Proxy-Agent", "ich-proxy/0.38");
     ApplyHeaders(true, ref record, null, client.Headers);
 
-    if (record.ot.ToLower() == "--post--")
+    if (record.Mode.ToLower() == "--post--")
     {
       Logger.Debug(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
       Logger.Debug("[POST]");
@@ -2208,7 +2208,7 @@ public sealed partial class HttpDownloader
       Logger.Info(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
       LogHeaders(null, client.ResponseHeaders, false);
     }
-    else if (record.ot.ToLower() == "--get--")
+    else if (record.Mode.ToLower() == "--get--")
     {
       Logger.Debug(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
       Logger.Debug("[GET]");
@@ -2240,34 +2240,34 @@ public sealed partial class HttpDownloader
 
   public void ApplyHeaders(bool toCollection, ref CrashRecord record, HttpResponseBase response, NameValueCollection headers)
   {
-    if (sendHeaders && record.pz())
+    if (sendHeaders && record.HasHost())
     {
-      SetHeaderEntry(toCollection, ref record, response, headers, headerProxyUrl, record.ow.ToString());
-      SetHeaderEntry(toCollection, ref record, response, headers, headerProxyIndex, record.ov.ToString());
-      if (record.op.Length > 0)
+      SetHeaderEntry(toCollection, ref record, response, headers, headerProxyUrl, record.WorkerNumber.ToString());
+      SetHeaderEntry(toCollection, ref record, response, headers, headerProxyIndex, record.RequestNumber.ToString());
+      if (record.HostKey.Length > 0)
       {
-        SetHeaderEntry(toCollection, ref record, response, headers, headerServerName, record.op);
+        SetHeaderEntry(toCollection, ref record, response, headers, headerServerName, record.HostKey);
       }
 
-      if (record.oq.Length > 0)
+      if (record.FilePath.Length > 0)
       {
-        SetHeaderEntry(toCollection, ref record, response, headers, headerAppToken, record.oq);
+        SetHeaderEntry(toCollection, ref record, response, headers, headerAppToken, record.FilePath);
       }
 
-      SetHeaderEntry(toCollection, ref record, response, headers, headerProxyState, record.ox.ToString().ToLower());
-      if (record.pb.Length > 0)
+      SetHeaderEntry(toCollection, ref record, response, headers, headerProxyState, record.Mirror.ToString().ToLower());
+      if (record.ContextValue.Length > 0)
       {
-        SetHeaderEntry(toCollection, ref record, response, headers, headerContext, record.pb);
+        SetHeaderEntry(toCollection, ref record, response, headers, headerContext, record.ContextValue);
       }
 
-      if (record.pc.Length > 0)
+      if (record.UserValue.Length > 0)
       {
-        SetHeaderEntry(toCollection, ref record, response, headers, headerUser, record.pc);
+        SetHeaderEntry(toCollection, ref record, response, headers, headerUser, record.UserValue);
       }
 
-      if (record.pd.Length > 0)
+      if (record.AuthorizationValue.Length > 0)
       {
-        SetHeaderEntry(toCollection, ref record, response, headers, headerAuthorization, record.pd);
+        SetHeaderEntry(toCollection, ref record, response, headers, headerAuthorization, record.AuthorizationValue);
       }
     }
   }
@@ -2297,7 +2297,7 @@ public sealed partial class HttpDownloader
   {
     try
     {
-      HttpContext context = (HttpContext)record.pe;
+      HttpContext context = record.Context;
       context.GetRequest();
 
       HttpResponseBase response = context.GetResponse();
@@ -2351,11 +2351,11 @@ public sealed partial class HttpDownloader
 
   public void WriteBytesFlagged(ref CrashRecord record, byte[] data, int length, FetchResult result, string transferEncoding, string redirect, bool forceBinary)
   {
-    string prefix = "Thread# " + record.ow.ToString() + " [Write] ";
+    string prefix = "Thread# " + record.WorkerNumber.ToString() + " [Write] ";
 
     try
     {
-      HttpContext context = (HttpContext)record.pe;
+      HttpContext context = record.Context;
       context.GetRequest();
 
       HttpResponseBase response = context.GetResponse();
