@@ -1783,7 +1783,7 @@ public sealed partial class HttpDownloader
       query = string.Empty;
 
       client.Headers.Remove("X-Proxy-Agent");
-      client.acw(timeout);
+      client.SetTimeout(timeout);
       client.Headers.Add("X-Proxy-Agent", "ich-proxy/0.38");
 
       if (!string.IsNullOrEmpty(proxyAddress))
@@ -1990,7 +1990,7 @@ public sealed partial class HttpDownloader
             sendText = false;
           }
 
-          Logger.Debug(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
+          Logger.Debug(prefix + " HTTP status " + ((int)client.GetStatusCode()).ToString() + " = " + client.GetStatusCode().ToString());
 
           Logger.Info(prefix + " checking response headers");
 
@@ -2027,7 +2027,7 @@ public sealed partial class HttpDownloader
           Logger.Debug(prefix + " DownloadData finished for " + record.TargetUrl);
           LogHeaders(item, client.ResponseHeaders, false);
 
-          Logger.Debug(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
+          Logger.Debug(prefix + " HTTP status " + ((int)client.GetStatusCode()).ToString() + " = " + client.GetStatusCode().ToString());
 
           Logger.Trace(prefix + " Downloaded length: " + data.Length.ToString());
           WriteBytes(ref record, data, data.Length, FetchResult.Ok, rule.Label, fileUrl);
@@ -2064,7 +2064,7 @@ public sealed partial class HttpDownloader
             reader.Close();
           }
           stream.Close();
-          Logger.Debug(prefix + " HTTP status " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
+          Logger.Debug(prefix + " HTTP status " + ((int)client.GetStatusCode()).ToString() + " = " + client.GetStatusCode().ToString());
         }
         catch (Exception ex)
         {
@@ -2171,7 +2171,7 @@ public sealed partial class HttpDownloader
     }
 
     client.Headers.Remove("X-Proxy-Agent");
-    client.acw(88000);
+    client.SetTimeout(88000);
 
     client.Headers.Add("X-Proxy-Agent", "ich-proxy/0.38");
     ApplyHeaders(true, ref record, null, client.Headers);
@@ -2199,12 +2199,12 @@ public sealed partial class HttpDownloader
         failed = true;
       }
 
-      if (failed && client.acx() == HttpStatusCode.OK)
+      if (failed && client.GetStatusCode() == HttpStatusCode.OK)
       {
         return FetchResult.ServerError;
       }
 
-      Logger.Debug("HTTP STATUS CODE: " + ((int)client.acx()).ToString() + " = " + client.acx().ToString());
+      Logger.Debug("HTTP STATUS CODE: " + ((int)client.GetStatusCode()).ToString() + " = " + client.GetStatusCode().ToString());
       Logger.Info(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
       LogHeaders(null, client.ResponseHeaders, false);
     }
@@ -2224,7 +2224,7 @@ public sealed partial class HttpDownloader
       stream.Close();
     }
 
-    return ToFetchResult((int)client.acx());
+    return ToFetchResult((int)client.GetStatusCode());
   }
 
   public void SetHeaderEntry(bool toCollection, ref CrashRecord record, HttpResponseBase response, NameValueCollection headers, string key, string value)

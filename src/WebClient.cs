@@ -12,7 +12,7 @@ public class WebClient : System.Net.WebClient
     /// <summary>
     /// Sets the request timeout in milliseconds.
     /// </summary>
-    public void acw(int milliseconds)
+    public void SetTimeout(int milliseconds)
     {
         timeout = milliseconds;
     }
@@ -20,7 +20,7 @@ public class WebClient : System.Net.WebClient
     /// <summary>
     /// Status code of the last answer; OK until an answer comes.
     /// </summary>
-    public HttpStatusCode acx()
+    public HttpStatusCode GetStatusCode()
     {
         return status;
     }
