@@ -13,7 +13,7 @@ public sealed class AesCipher
     /// <summary>
     /// Makes a new 128-bit session key and IV.
     /// </summary>
-    public void to(out byte[] newKey, out byte[] newIv)
+    public void GenerateKey(out byte[] newKey, out byte[] newIv)
     {
         using (Aes aes = Aes.Create())
         {
@@ -28,23 +28,15 @@ public sealed class AesCipher
     /// <summary>
     /// Sets the deployment key.
     /// </summary>
-    public void tr(byte[] value)
+    public void SetDeploymentKey(byte[] value)
     {
         deploymentKey = value;
     }
 
     /// <summary>
-    /// Sets the deployment key.
-    /// </summary>
-    public void tq(byte[] value)
-    {
-        tr(value);
-    }
-
-    /// <summary>
     /// Sets the session key and IV.
     /// </summary>
-    public void to(byte[] sessionKey, byte[] sessionIv)
+    public void SetSessionKey(byte[] sessionKey, byte[] sessionIv)
     {
         key = sessionKey;
         iv = sessionIv;
@@ -53,7 +45,7 @@ public sealed class AesCipher
     /// <summary>
     /// Encrypts; the number is the callers' fixed format tag.
     /// </summary>
-    public void tp(uint format, byte[] input, out byte[] output)
+    public void Encrypt(uint format, byte[] input, out byte[] output)
     {
         output = Transform(true, input);
     }
@@ -61,7 +53,7 @@ public sealed class AesCipher
     /// <summary>
     /// Decrypts; the number is the callers' fixed format tag.
     /// </summary>
-    public void to(uint format, byte[] input, out byte[] output)
+    public void Decrypt(uint format, byte[] input, out byte[] output)
     {
         output = Transform(false, input);
     }

@@ -16,7 +16,7 @@ public sealed class KeyValueStore
 
     private string[] lines = new string[0];
 
-    public OpenResult adk(string text)
+    public OpenResult Open(string text)
     {
         if (string.IsNullOrEmpty(text))
         {
@@ -29,7 +29,7 @@ public sealed class KeyValueStore
     /// <summary>
     /// The value of the first line that starts with the field's name, or an empty string.
     /// </summary>
-    public string adl(string field)
+    public string GetField(string field)
     {
         foreach (string line in lines)
         {

@@ -237,7 +237,7 @@ public sealed class RsaKeyStore
 
 		List<byte> lstPassword = new List<byte>();
 
-		crAes.to(out abyK, out abyIV);
+		crAes.GenerateKey(out abyK, out abyIV);
 
 		//Формируем пароль
 		lstPassword.AddRange(abyK);
@@ -263,9 +263,9 @@ public sealed class RsaKeyStore
 		}
 
 		//Устанавливаем ключи и зашифровываем
-		crAes.tr(abyKey);
-		crAes.to(abyK, abyIV);
-		crAes.tp(77621u, dataToEncrypt, out encryptedInput);
+		crAes.SetDeploymentKey(abyKey);
+		crAes.SetSessionKey(abyK, abyIV);
+		crAes.Encrypt(77621u, dataToEncrypt, out encryptedInput);
 
 		//Готовим результат
 		List<byte> lstResult = new List<byte>();
@@ -350,13 +350,13 @@ public sealed class RsaKeyStore
 	public string ParseEnvelopeField(string strEnvelope, string strField)
 	{
 		KeyValueStore store = new KeyValueStore();
-		KeyValueStore.OpenResult result = store.adk(strEnvelope);
+		KeyValueStore.OpenResult result = store.Open(strEnvelope);
 		if (result != KeyValueStore.OpenResult.Ok)
 		{
 			MessageOnError(StringTable.Get(779162933));
 			return string.Empty;
 		}
-		return store.adl(strField);
+		return store.GetField(strField);
 	}
 	/// <summary>
 	///    Расшифровать конверт
@@ -394,17 +394,17 @@ public sealed class RsaKeyStore
 
 		//Разбираем конверт
 		KeyValueStore store = new KeyValueStore();
-		KeyValueStore.OpenResult result = store.adk(strEnvelope);
+		KeyValueStore.OpenResult result = store.Open(strEnvelope);
 		if (result != KeyValueStore.OpenResult.Ok)
 		{
 			MessageOnError(StringTable.Get(779162744));
 			return strResult;
 		}
 
-		strSender = store.adl(StringTable.Get(779162642));
+		strSender = store.GetField(StringTable.Get(779162642));
 		strSourceKeyId = strSender;
 
-		string strData = store.adl(StringTable.Get(779162650));
+		string strData = store.GetField(StringTable.Get(779162650));
 		byte[] abyData;
 		try
 		{
@@ -426,7 +426,7 @@ public sealed class RsaKeyStore
 		byte[] abySign = null;
 		if (bCheckSign)
 		{
-			strSign = store.adl(StringTable.Get(779182940));
+			strSign = store.GetField(StringTable.Get(779182940));
 			if (string.IsNullOrEmpty(strSign))
 			{
 				MessageOnError(StringTable.Get(779162805));
@@ -455,7 +455,7 @@ public sealed class RsaKeyStore
 		//Проверка подписи
 		if (bCheckSign)
 		{
-			string strOpenKey = store.adl(StringTable.Get(779162415));
+			string strOpenKey = store.GetField(StringTable.Get(779162415));
 			// Отправителя подтверждает только его файл ключа; ключ из конверта может лишь отклонить подпись
 			if (!string.IsNullOrEmpty(strSender) && PrimaryKeyFileExists(strSender))
 			{
@@ -491,9 +491,9 @@ public sealed class RsaKeyStore
 
 			byte[] decryptedInput;
 			AesCipher crAes = new AesCipher();
-			crAes.tq(abyKey);
-			crAes.to(abyK, abyIV);
-			crAes.to(77621u, encryptedInput, out decryptedInput);
+			crAes.SetDeploymentKey(abyKey);
+			crAes.SetSessionKey(abyK, abyIV);
+			crAes.Decrypt(77621u, encryptedInput, out decryptedInput);
 
 			strResult = ue_Unicode.GetString(decryptedInput);
 		}

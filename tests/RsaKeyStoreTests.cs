@@ -36,10 +36,10 @@ public class RsaKeyStoreTests
         byte[] key;
         byte[] iv;
         byte[] data;
-        cipher.to(out key, out iv);
-        cipher.tr(deploymentKey);
-        cipher.to(key, iv);
-        cipher.tp(77621u, Encoding.Unicode.GetBytes(text), out data);
+        cipher.GenerateKey(out key, out iv);
+        cipher.SetDeploymentKey(deploymentKey);
+        cipher.SetSessionKey(key, iv);
+        cipher.Encrypt(77621u, Encoding.Unicode.GetBytes(text), out data);
         List<byte> sealedData = new List<byte>(store.RsaEncryptBytes(Concat(key, iv), PrivateKey(receiver)));
         sealedData.AddRange(data);
         return StringTable.Get(779162642) + "sender\r\n" + StringTable.Get(779162650) + Convert.ToBase64String(sealedData.ToArray()) + "\r\n";
@@ -141,9 +141,9 @@ public class RsaKeyStoreTests
 
         byte[] keys = rsa.Decrypt(sealedData.Take(128).ToArray(), false);
         AesCipher cipher = new AesCipher();
-        cipher.to(keys.Take(16).ToArray(), keys.Skip(16).ToArray());
+        cipher.SetSessionKey(keys.Take(16).ToArray(), keys.Skip(16).ToArray());
         byte[] text;
-        cipher.to(77621u, sealedData.Skip(128).ToArray(), out text);
+        cipher.Decrypt(77621u, sealedData.Skip(128).ToArray(), out text);
         Assert.Equal("secret words", Encoding.Unicode.GetString(text));
         Assert.Equal(string.Empty, store.SealMessage("k3", "nobody", "secret words", false, false, out sealedData));
     }
