@@ -10,16 +10,3 @@ public enum FetchResult
     ServerError,
     Unauthorized
 }
-
-/// <summary>
-/// The HTTP status codes HttpDownloader answers with.
-/// </summary>
-public enum HttpStatus
-{
-    OK = 200,
-    BadRequest = 400,
-    Unauthorized = 401,
-    Forbidden = 403,
-    NotFound = 404,
-    InternalServerError = 500
-}

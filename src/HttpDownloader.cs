@@ -468,42 +468,42 @@ public sealed partial class HttpDownloader
     return text;
   }
 
-  private HttpStatus ToHttpStatus(FetchResult result)
+  private HttpStatusCode ToHttpStatus(FetchResult result)
   {
     switch (result)
     {
       case FetchResult.Ok:
-        return HttpStatus.OK;
+        return HttpStatusCode.OK;
       case FetchResult.NotFound:
-        return HttpStatus.NotFound;
+        return HttpStatusCode.NotFound;
       case FetchResult.BadRequest:
-        return HttpStatus.BadRequest;
+        return HttpStatusCode.BadRequest;
       case FetchResult.Forbidden:
-        return HttpStatus.Forbidden;
+        return HttpStatusCode.Forbidden;
       case FetchResult.ServerError:
-        return HttpStatus.InternalServerError;
+        return HttpStatusCode.InternalServerError;
       case FetchResult.Unauthorized:
-        return HttpStatus.Unauthorized;
+        return HttpStatusCode.Unauthorized;
     }
 
-    return HttpStatus.OK;
+    return HttpStatusCode.OK;
   }
 
   private FetchResult ToFetchResult(int statusCode)
   {
-    switch ((HttpStatus)statusCode)
+    switch ((HttpStatusCode)statusCode)
     {
-      case HttpStatus.OK:
+      case HttpStatusCode.OK:
         return FetchResult.Ok;
-      case HttpStatus.NotFound:
+      case HttpStatusCode.NotFound:
         return FetchResult.NotFound;
-      case HttpStatus.BadRequest:
+      case HttpStatusCode.BadRequest:
         return FetchResult.BadRequest;
-      case HttpStatus.Forbidden:
+      case HttpStatusCode.Forbidden:
         return FetchResult.Forbidden;
-      case HttpStatus.InternalServerError:
+      case HttpStatusCode.InternalServerError:
         return FetchResult.ServerError;
-      case HttpStatus.Unauthorized:
+      case HttpStatusCode.Unauthorized:
         return FetchResult.Unauthorized;
     }
 
