@@ -155,7 +155,7 @@ public sealed partial class HttpDownloader
     forwardIfModifiedSince = arguments.GetBoolFlag("udi_set_form_url_reset_size_until_zerosc_key", true);
 
     proxyAddress = arguments.GetTextOr("useprogram_proxy", string.Empty);
-    minFreeSpaceMb = arguments.GetInt("max_rule_size_as_in_config_program_usage", 6000);
+    minFreeSpaceMb = arguments.GetInt("max_rule_size_as_in_config_program_usage", minFreeSpaceMb);
     if (!proxyConfigured && ProxyMode == "get")
     {
       if (!useProxy)
@@ -558,20 +558,17 @@ public sealed partial class HttpDownloader
 
   public string BuildLogLine(bool isPost, string path)
   {
-    string text = BuildReport(null, null, isPost, path, string.Empty, null, null, null);
-    return text;
+    return BuildReport(null, null, isPost, path, string.Empty, null, null, null);
   }
 
   public string BuildLogLineTagged(bool isPost, string path, string limit)
   {
-    string text = BuildReport(null, null, isPost, path, limit, null, null, null);
-    return text;
+    return BuildReport(null, null, isPost, path, limit, null, null, null);
   }
 
   public string BuildLogLineFull(bool isPost, string path, string limit, string description)
   {
-    string text = BuildReport(null, null, isPost, path, limit, description, null, null);
-    return text;
+    return BuildReport(null, null, isPost, path, limit, description, null, null);
   }
 
   private static long GetFreeSpace(string driveName)
@@ -600,8 +597,7 @@ public sealed partial class HttpDownloader
     }
 
     string text = "<xxl>";
-    string start = text;
-    text = start + "<OPTION_o_input_method>" + method + "</OPTION_o_input_method><value>" + limit + "</value>";
+    text = text + "<OPTION_o_input_method>" + method + "</OPTION_o_input_method><value>" + limit + "</value>";
     if (!string.IsNullOrEmpty(path))
     {
       text = text + "<value>" + path + "</value>";
@@ -1293,7 +1289,7 @@ public sealed partial class HttpDownloader
     }
 
     string path = "--UPLOAD--";
-    if (context.GetRequest().GetHttpMethod() != null && context.GetRequest().GetHttpMethod().ToString() == "--URI-FULL--")
+    if (context.GetRequest().GetHttpMethod() != null && context.GetRequest().GetHttpMethod() == "--URI-FULL--")
     {
       fullUri = true;
       path = "--URI-FULL--";
@@ -1322,14 +1318,12 @@ public sealed partial class HttpDownloader
 
       Logger.Debug(prefix + " Content-Transfer-Encoding is " + encoding);
 
-      ViewOptions rule = FindRuleByPrefix(encoding);
       body.IsBase64 = false;
 
       if (encoding.ToLower().IndexOf("base64") > 0)
       {
         Logger.Debug(prefix + " Decode Base64 As Value");
 
-        rule = new ViewOptions(true, rule.IsLocked, rule.IsVisible, rule.Label, rule.IsArchived);
         body.IsBase64 = true;
       }
 
@@ -1724,7 +1718,7 @@ public sealed partial class HttpDownloader
   {
     if (request.GetHeaders()[key] != null)
     {
-      return request.GetHeaders()[key].ToString();
+      return request.GetHeaders()[key];
     }
 
     return fallback;
@@ -1735,7 +1729,7 @@ public sealed partial class HttpDownloader
     HttpMessage request = (HttpMessage)state;
     if (request.GetHeaders()[key] != null)
     {
-      return request.GetHeaders()[key].ToString();
+      return request.GetHeaders()[key];
     }
 
     return fallback;
@@ -2132,7 +2126,6 @@ public sealed partial class HttpDownloader
 
     url += "post_www_form_url_encoded?";
 
-    CrashRecord current = record;
     bool failed;
     byte[] data;
 
@@ -2140,7 +2133,7 @@ public sealed partial class HttpDownloader
     StreamReader reader;
 
     int number = Interlocked.Increment(ref requestNumber) - 1;
-    current.RequestNumber = number;
+    record.RequestNumber = number;
     response = string.Empty;
     record.Mirror = mirror;
 
@@ -2275,8 +2268,7 @@ public sealed partial class HttpDownloader
   public void WriteText(ref CrashRecord record, string text, FetchResult result, string encoding)
   {
     byte[] data = Encoding.UTF8.GetBytes(text);
-    int length = data.Length;
-    WriteBytesFlagged(ref record, data, length, result, encoding, null, true);
+    WriteBytesFlagged(ref record, data, data.Length, result, encoding, null, true);
   }
 
   public void WriteTextDefault(ref CrashRecord record, string text)
@@ -2298,10 +2290,8 @@ public sealed partial class HttpDownloader
     try
     {
       HttpContext context = record.Context;
-      context.GetRequest();
-
       HttpResponseBase response = context.GetResponse();
-      response.SetStatusCode(200);
+      response.SetStatusCode((int)HttpStatusCode.OK);
 
       int written = 0;
       FileInfo info = new FileInfo(path);
@@ -2356,8 +2346,6 @@ public sealed partial class HttpDownloader
     try
     {
       HttpContext context = record.Context;
-      context.GetRequest();
-
       HttpResponseBase response = context.GetResponse();
 
       string encoding = string.Empty;
@@ -2409,7 +2397,7 @@ public sealed partial class HttpDownloader
         }
       }
 
-      response.SetContentLength64((long)length);
+      response.SetContentLength64(length);
 
       if (Logger.IsEnabled(Logger.Level.Debug))
       {
