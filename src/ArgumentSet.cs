@@ -367,8 +367,7 @@ public sealed class ArgumentSet
             // The whole result is then normalized to the host slash.
             if (str.IndexOf(StringTable.Get(779163923)) >= 0)
             {
-                string root = string.Empty;
-                root = this.GetTextOr(StringTable.Get(779187261), string.Empty);
+                string root = this.GetTextOr(StringTable.Get(779187261), string.Empty);
                 if (root.Length == 0)
                 {
                     root = this.GetTextOr(StringTable.Get(779187203), string.Empty);
@@ -856,8 +855,7 @@ public sealed class ArgumentSet
         // args_source. The recursive default call records the default path.
         this.configParentSect = path;
 
-        bool Empty = false;
-        Empty = string.IsNullOrEmpty(path);
+        bool Empty = string.IsNullOrEmpty(path);
         if (Empty && !string.IsNullOrEmpty(this.args_source))
         {
             Empty = false;
@@ -1004,8 +1002,7 @@ public sealed class ArgumentSet
     public static bool TryGetKey(Dictionary<string, string> args, string key)
     {
         string outValue;
-        bool bRet = args.TryGetValue(key, out outValue);
-        return bRet;
+        return args.TryGetValue(key, out outValue);
     }
 
     /// <summary>

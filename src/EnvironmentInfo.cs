@@ -203,10 +203,8 @@ public static class EnvironmentInfo
         }
 
         // Grab directory for executable and add filename to get complete path/filename
-        string configFile = GetAssemblyDirectory();
-        string targetFile = System.IO.Path.Combine(configFile, filename + StringTable.Get(779163632));
-
-        return (targetFile);
+        string directory = GetAssemblyDirectory();
+        return (System.IO.Path.Combine(directory, filename + StringTable.Get(779163632)));
     }
 
     /// <summary>

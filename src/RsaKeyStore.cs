@@ -373,7 +373,7 @@ public sealed class RsaKeyStore
 
 		if (!System.IO.File.Exists(GetFullPathCloseKey(strKeyId)))
 		{
-			MessageOnError(StringTable.Get(779163072) + strSender.ToString() + StringTable.Get(779163046) + strKeyId
+			MessageOnError(StringTable.Get(779163072) + strSender + StringTable.Get(779163046) + strKeyId
 				+ StringTable.Get(779163050) + GetFullPathCloseKey(strKeyId) + StringTable.Get(779187363));
 			return strResult;
 		}
@@ -515,8 +515,7 @@ public sealed class RsaKeyStore
 
 		RSA.FromXmlString(strPrivateKeyRsa);
 
-		byte[] abyFirstPart = RSA.Decrypt(strIn, false);
-		return abyFirstPart;
+		return RSA.Decrypt(strIn, false);
 	}
 	public byte[] RsaEncryptBytes(byte[] strIn, string strPrivateKeyRsa)
 	{
@@ -524,8 +523,7 @@ public sealed class RsaKeyStore
 
 		RSA.FromXmlString(strPrivateKeyRsa);
 
-		byte[] abyFirstPart = RSA.Encrypt(strIn, false);
-		return abyFirstPart;
+		return RSA.Encrypt(strIn, false);
 	}
 	/// <summary>
 	///    Получить значение тега Modulus из файла с ключом
@@ -533,8 +531,7 @@ public sealed class RsaKeyStore
 	/// <param name="strFullPathOpenKey"> путь к файлу с ключом</param>
 	private string GetReceiverModulusTag(string strFullPathOpenKey)
 	{
-		string ModulusTagValue = GetPublicKeyTagFromFile(strFullPathOpenKey, dev_charp_corporate_netco_dll.Extensions.Base64Decode("TW9kdWx1cw=="));
-		return ModulusTagValue;
+		return GetPublicKeyTagFromFile(strFullPathOpenKey, dev_charp_corporate_netco_dll.Extensions.Base64Decode("TW9kdWx1cw=="));
 	}
 	/// <summary>
 	///    Вычитываем открытый ключ для получателя из файла
@@ -585,9 +582,7 @@ public sealed class RsaKeyStore
 		else
 			strInternal = File.ReadAllText(strOpen + strKeyId);
 
-		string strTagValue = GetTagFromFile(strInternal, strTagName);
-
-		return strTagValue;
+		return GetTagFromFile(strInternal, strTagName);
 	}
 
 	private string GetTagFromFile(string strInternal, string strTagName)

@@ -32,7 +32,7 @@ public sealed class ServiceHostInstaller : Installer
         // Windows starts the named service first; if it cannot start, this service will not start
         // either.
         this.serviceInstaller.ServicesDependedOn = new string[1] { StringTable.Get(779165573) };
-        this.Installers.AddRange(new Installer[2] { this.processInstaller, (Installer)this.serviceInstaller });
+        this.Installers.AddRange(new Installer[2] { this.processInstaller, this.serviceInstaller });
     }
     private void OnAfterInstall(object sender, InstallEventArgs e) //安装成功之后事件
     {
